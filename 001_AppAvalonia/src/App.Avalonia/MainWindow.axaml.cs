@@ -1,0 +1,91 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Nfc.Core.Records;
+using System;
+
+namespace App.Avalonia;
+
+public partial class MainWindow : Window
+{
+    private partial class XamlClosure_2
+    {
+        public static object Build_4(IServiceProvider serviceProvider)
+        {
+            var groupPanel = new StackPanel
+            {
+                Spacing = 4.0,
+                Margin = new Thickness(0.0, 2.0, 0.0, 2.0)
+            };
+
+            var header = new TextBlock();
+            header.Classes.Add("h");
+            header.Bind(TextBlock.TextProperty, new Binding("Header"));
+            header.Bind(Visual.IsVisibleProperty, new Binding("HasHeader"));
+            groupPanel.Children.Add(header);
+
+            var fieldList = new ItemsControl
+            {
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_5(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<FieldModel>((_, _) => (Control)Build_6(serviceProvider))
+            };
+            fieldList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
+            groupPanel.Children.Add(fieldList);
+
+            return groupPanel;
+        }
+
+        public static object Build_5(IServiceProvider serviceProvider)
+        {
+            return new UniformGrid { Rows = 1 };
+        }
+
+        public static object Build_6(IServiceProvider serviceProvider)
+        {
+            var fieldPanel = new Panel
+            {
+                Margin = new Thickness(0.0, 0.0, 6.0, 0.0)
+            };
+
+            var textBox = new TextBox();
+            textBox.Bind(TextBox.TextProperty, new Binding("Value"));
+            textBox.Bind(TextBox.WatermarkProperty, new Binding("Placeholder"));
+            textBox.Bind(TextBox.AcceptsReturnProperty, new Binding("IsMultiline"));
+            textBox.Bind(Layoutable.MinHeightProperty, new Binding("EditorMinHeight"));
+            textBox.TextWrapping = TextWrapping.Wrap;
+            textBox.Bind(Visual.IsVisibleProperty, new Binding("!HasOptions"));
+            textBox.IsUndoEnabled = false;
+            fieldPanel.Children.Add(textBox);
+
+            var choicePanel = new StackPanel
+            {
+                Spacing = 2.0
+            };
+            choicePanel.Bind(Visual.IsVisibleProperty, new Binding("HasOptions"));
+            fieldPanel.Children.Add(choicePanel);
+
+            var label = new TextBlock();
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.FontSize = 11.0;
+            label.Opacity = 0.7;
+            choicePanel.Children.Add(label);
+
+            var comboBox = new ComboBox();
+            comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
+            comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOption"));
+            comboBox.HorizontalAlignment = HorizontalAlignment.Stretch;
+            choicePanel.Children.Add(comboBox);
+
+            return fieldPanel;
+        }
+
+        public static object Build_7(IServiceProvider serviceProvider)
+        {
+            return new WrapPanel();
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using Nfc.Core;
+using Nfc.Core.Diagnostics;
+using Nfc.Core.Localization;
+using Nfc.Core.Reader;
+using PCSC;
+
+namespace Nfc.Reader.Pcsc;
+
+/// <summary>
+/// NFC reader adapter over PC/SC: polls the chosen reader for a tag and hands out a
+/// logging tag channel.
+/// </summary>
+public sealed partial class PcscReader : INfcReader
+{
+    private readonly ISCardContext _context;
+
+    public string Name { get; }
+    private readonly ApduLog _log;
+
+    public PcscReader(string? readerName = null, ApduLog? log = null)
+    {
+        _context = ContextFactory.Instance.Establish(SCardScope.System);
+        _log = log ?? ApduLog.Shared;
+        Name = readerName ?? FindDefaultReaderName(_context)
+            ?? throw new NfcException(Translator.T("err_no_reader"));
+    }
+
+    public async Task<ITagChannel> WaitForTagAsync(CancellationToken ct = default)
+    {
+        while (true)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (TryConnect() is { } channel)
+            {
+                return new LoggingTagChannel(channel, Name, _log);
+            }
+
+            await Task.Delay(PollInterval, ct).ConfigureAwait(false);
+        }
+    }
+
+    public async Task WaitForRemovalAsync(CancellationToken ct = default)
+    {
+        while (true)
+        {
+            ct.ThrowIfCancellationRequested();
+            var probe = TryConnect();
+            if (probe == null)
+            {
+                return;
+            }
+            probe.Dispose();
+
+            await Task.Delay(PollInterval, ct).ConfigureAwait(false);
+        }
+    }
+
+    public void Dispose() => _context.Dispose();
+}

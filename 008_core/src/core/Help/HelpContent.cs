@@ -1,0 +1,3 @@
+namespace Nfc.Core.Help;
+
+public enum HelpInlineKind { Text, Bold, Code, Link }

@@ -1,0 +1,6 @@
+namespace Nfc.Core.Licensing;
+
+public static class DemoLimits
+{
+    public const int MaxDataBytes = 80;
+}

@@ -1,0 +1,6 @@
+namespace Nfc.Core.Reader;
+
+public interface IRawTagTransport
+{
+    byte[] Transceive(byte[] tagCommand);
+}

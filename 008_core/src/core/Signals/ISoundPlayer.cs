@@ -1,0 +1,6 @@
+namespace Nfc.Core.Signals;
+
+public interface ISoundPlayer
+{
+    void Play(SignalKind kind);
+}

@@ -1,0 +1,10 @@
+namespace Nfc.Core.Signals;
+
+public enum SignalKind
+{
+    Success,
+
+    Warning,
+
+    Error,
+}

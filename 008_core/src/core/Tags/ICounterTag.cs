@@ -1,0 +1,6 @@
+namespace Nfc.Core.Tags;
+
+public interface ICounterTag
+{
+    bool DisableCounter();
+}

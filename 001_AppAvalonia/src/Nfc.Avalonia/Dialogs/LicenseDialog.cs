@@ -212,10 +212,10 @@ public static class LicenseTexts
         LicenseStatus.Valid => Translator.T("lic_st_valid", Type(check.Info!.Type), check.Info.MaxMajor),
         LicenseStatus.Missing => Translator.T("lic_st_missing"),
         LicenseStatus.Malformed => Translator.T("lic_st_malformed"),
-        LicenseStatus.InvalidFormat => Translator.T("lic_st_format"),
-        LicenseStatus.ProductMismatch => Translator.T("lic_st_product"),
+        LicenseStatus.UnsupportedFormat => Translator.T("lic_st_format"),
+        LicenseStatus.WrongProduct => Translator.T("lic_st_product"),
         LicenseStatus.InvalidSignature => Translator.T("lic_st_signature"),
-        LicenseStatus.VersionMismatch => Translator.T("lic_st_version", check.Info!.MaxMajor, appMajor),
+        LicenseStatus.VersionTooNew => Translator.T("lic_st_version", check.Info!.MaxMajor, appMajor),
         LicenseStatus.Revoked => Translator.T("lic_st_revoked"),
         _ => check.Status.ToString()
     };
@@ -235,8 +235,8 @@ public static class LicenseTexts
     public static string Feature(LicenseFeature feature) => feature switch
     {
         LicenseFeature.Base => Translator.T("lic_feat_base"),
-        LicenseFeature.Advanced => Translator.T("lic_feat_advanced"),
-        LicenseFeature.NewTags => Translator.T("lic_feat_newtags"),
+        LicenseFeature.AdvancedFeatures => Translator.T("lic_feat_advanced"),
+        LicenseFeature.NewTagTechnologies => Translator.T("lic_feat_newtags"),
         _ => LicenseEditions.FeatureCode(feature)
     };
 

@@ -47,3 +47,6 @@ public sealed class UnsavedChangesDialog : Window
         };
     }
 }
+
+/// <summary>The answer of <see cref="UnsavedChangesDialog"/>; closing the dialog gives the default, Cancel.</summary>
+public enum UnsavedChoice { Cancel, Save, Discard }

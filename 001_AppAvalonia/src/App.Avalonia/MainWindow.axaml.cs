@@ -54,10 +54,10 @@ public partial class MainWindow : Window
             var textBox = new TextBox();
             textBox.Bind(TextBox.TextProperty, new Binding("Value"));
             textBox.Bind(TextBox.WatermarkProperty, new Binding("Placeholder"));
-            textBox.Bind(TextBox.AcceptsReturnProperty, new Binding("IsMultiline"));
-            textBox.Bind(Layoutable.MinHeightProperty, new Binding("EditorMinHeight"));
+            textBox.Bind(TextBox.AcceptsReturnProperty, new Binding("IsMultiLine"));
+            textBox.Bind(Layoutable.MinHeightProperty, new Binding("MinHeight"));
             textBox.TextWrapping = TextWrapping.Wrap;
-            textBox.Bind(Visual.IsVisibleProperty, new Binding("!HasOptions"));
+            textBox.Bind(Visual.IsVisibleProperty, new Binding("!IsChoice"));
             textBox.IsUndoEnabled = false;
             fieldPanel.Children.Add(textBox);
 
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             {
                 Spacing = 2.0
             };
-            choicePanel.Bind(Visual.IsVisibleProperty, new Binding("HasOptions"));
+            choicePanel.Bind(Visual.IsVisibleProperty, new Binding("IsChoice"));
             fieldPanel.Children.Add(choicePanel);
 
             var label = new TextBlock();
@@ -75,8 +75,8 @@ public partial class MainWindow : Window
             choicePanel.Children.Add(label);
 
             var comboBox = new ComboBox();
-            comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
-            comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOption"));
+            comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+            comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedChoice"));
             comboBox.HorizontalAlignment = HorizontalAlignment.Stretch;
             choicePanel.Children.Add(comboBox);
 

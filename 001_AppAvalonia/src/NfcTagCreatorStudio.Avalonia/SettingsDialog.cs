@@ -199,7 +199,7 @@ public sealed class SettingsDialog : Window
 		var reader = (_readerSignal.IsChecked ?? false) ? Nfc.Reader.Pcsc.AcsReaderSignal.TryCreate(_readerName) : null;
 		string? problem = (_readerSignal.IsChecked ?? false) && reader == null ? Translator.T("set_signal_no_reader") : null;
 		if (!sound && reader == null) { _testStatus.Text = problem ?? Translator.T("set_signal_none"); return; }
-		foreach (var kind in new[] { Nfc.Core.Signals.SignalKind.Correct, Nfc.Core.Signals.SignalKind.Wrong, Nfc.Core.Signals.SignalKind.Unavailable }) {
+		foreach (var kind in new[] { Nfc.Core.Signals.SignalKind.Success, Nfc.Core.Signals.SignalKind.Error, Nfc.Core.Signals.SignalKind.Warning }) {
 			_testStatus.Text = Translator.T("set_signal_" + kind.ToString().ToLowerInvariant());
 			if (sound) Signals.SoundPlayers.Shared.Play(kind);
 			if (reader != null) {
@@ -242,7 +242,7 @@ public sealed class SettingsDialog : Window
 	private AppTheme SelectedTheme => _theme.SelectedItem is AppTheme t ? t : AppTheme.System;
 
 	private AppTheme SelectedSystemDark =>
-		_systemDark.SelectedItem is AppTheme t ? ThemeCatalog.NormalizeSystemDark(t) : AppTheme.Violet;
+		_systemDark.SelectedItem is AppTheme t ? ThemeCatalog.NormalizeSystemDark(t) : AppTheme.Dark;
 
 	protected override void OnClosed(EventArgs e)
 	{

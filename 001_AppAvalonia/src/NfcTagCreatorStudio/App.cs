@@ -81,7 +81,7 @@ public static class AppLicense
     {
         if (Interlocked.Exchange(ref _checkStarted, 1) == 1) return;
         if (!Online.IsCheckDue) return;   // not due yet: reuse the cached list
-        if (!Uri.TryCreate(DefaultRevocationListUrl, UriKind.Absolute, out var url)
+        if (!Uri.TryCreate(AppSettings.Load().RevocationListUrl ?? DefaultRevocationListUrl, UriKind.Absolute, out var url)
             || url.Scheme is not ("https" or "http")) return;
         _ = Task.Run(async () =>
         {
@@ -112,7 +112,7 @@ public sealed class AppSettings
         new(SoundEnabled, ReaderSignalEnabled);
     public int Retries { get; set; }
     /// <summary>Theme used while the OS is in dark mode.</summary>
-    [JsonConverter(typeof(AppThemeJsonConverter))] public AppTheme SystemDarkTheme { get; set; } = AppTheme.Game;
+    [JsonConverter(typeof(AppThemeJsonConverter))] public AppTheme SystemDarkTheme { get; set; } = AppTheme.Dark;
     public string? LastReader { get; set; }
     /// <summary>Most recently opened documents.</summary>
     public List<string> RecentFiles { get; set; } = [];

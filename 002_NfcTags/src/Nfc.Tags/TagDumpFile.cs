@@ -50,6 +50,37 @@ public static class TagDumpFile
         return JsonSerializer.Serialize(dto, Json);
     }
 
+    /// <summary>Reads a native <b>.json</b> dump back: the reverse of <see cref="ToJson"/>.</summary>
+    public static TagMemoryImage FromJson(string json)
+    {
+        static byte[]? Hex(string? s) => s is null ? null : Convert.FromHexString(s);
+        try
+        {
+            if (JsonSerializer.Deserialize<DumpDto>(json, Json) is not { Format: FormatId, Units: { } units } dto)
+                throw new FormatException();
+            var image = new TagMemoryImage
+            {
+                TagType = dto.TagType ?? "",
+                Uid = Hex(dto.Uid) ?? [],
+                Atr = Hex(dto.Atr) ?? [],
+                ChipVersion = dto.ChipVersion,
+                Signature = Hex(dto.Signature),
+                Counter = dto.Counter,
+                UnitSize = dto.UnitSize,
+                Data = [.. units.SelectMany(u => Hex(u.Data) ?? [])],
+                Kinds = [.. units.Select(u => u.Kind)],
+                Readable = [.. units.Select(u => u.Readable)],
+                SectorKeys = dto.Keys?.Select(k => new MifareSectorKeys(k.Sector, Hex(k.KeyA), Hex(k.KeyB))).ToList()
+            };
+            image.Validate();
+            return image;
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException)
+        {
+            throw new TagFormatException(Translator.T("err_dump_format"));
+        }
+    }
+
     /// <summary>
     /// Normalized raw <b>.bin</b> (spec §5.6.1): the concatenation of every unit.
     /// </summary>

@@ -5,9 +5,9 @@ namespace Nfc.Tags;
 /// <summary>Known NFC Forum Type 2 chips and derivation of their geometry (spec §5.10.1).</summary>
 public static class Type2Chips
 {
-    private const TagFeatures Ntag21x = TagFeatures.StaticLock | TagFeatures.Capability | TagFeatures.Counter | TagFeatures.FastRead | TagFeatures.Mirror | TagFeatures.ImplicitLock | TagFeatures.RfProtection;
-    private const TagFeatures Ntag21xBasic = TagFeatures.StaticLock | TagFeatures.Capability | TagFeatures.FastRead | TagFeatures.ImplicitLock | TagFeatures.RfProtection;
-    private const TagFeatures UltralightEv1 = TagFeatures.StaticLock | TagFeatures.Capability | TagFeatures.Counter | TagFeatures.FastRead | TagFeatures.ImplicitLock | TagFeatures.RfProtection;
+    private const TagFeatures Ntag21x = TagFeatures.PermanentLock | TagFeatures.Capability | TagFeatures.Counter | TagFeatures.FastRead | TagFeatures.UidMirror | TagFeatures.ImplicitLock | TagFeatures.Password | TagFeatures.AdvancedPassword | TagFeatures.ConfigLock | TagFeatures.OriginalitySignature;
+    private const TagFeatures Ntag21xBasic = TagFeatures.PermanentLock | TagFeatures.Capability | TagFeatures.FastRead | TagFeatures.ImplicitLock | TagFeatures.Password | TagFeatures.AdvancedPassword | TagFeatures.ConfigLock | TagFeatures.OriginalitySignature;
+    private const TagFeatures UltralightEv1 = TagFeatures.PermanentLock | TagFeatures.Capability | TagFeatures.Counter | TagFeatures.FastRead | TagFeatures.ImplicitLock | TagFeatures.Password | TagFeatures.AdvancedPassword | TagFeatures.ConfigLock | TagFeatures.OriginalitySignature;
 
     /// <summary>Layouts of the known chips.</summary>
     public static readonly Type2Layout Ntag210 = new("NTAG210", 0x06, UserEndPage: 16, DynLockPage: null, CfgPage: 16, Ntag21xBasic);
@@ -41,7 +41,7 @@ public static class Type2Chips
     public static Type2Layout Compatible(Type2Layout ntag) => ntag with
     {
         Name = ntag.Name + " (compatible)",
-        Features = TagFeatures.StaticLock | TagFeatures.Capability | TagFeatures.ImplicitLock
+        Features = TagFeatures.PermanentLock | TagFeatures.Capability | TagFeatures.ImplicitLock
     };
 
     /// <summary>Layout for a GET_VERSION response (spec §5.2.3), or null if unknown.</summary>
@@ -97,15 +97,15 @@ public static class Type2Chips
         for (var i = 0; i < totalPages; i++)
             kinds[i] = i switch
             {
-                0 or 1 => MemoryKind.Manufacturer,
-                2 => MemoryKind.LockBytes,
-                3 => MemoryKind.Capability,
-                _ when i < user => MemoryKind.UserData,
+                0 or 1 => MemoryKind.Uid,
+                2 => MemoryKind.Lock,
+                3 => MemoryKind.CapabilityContainer,
+                _ when i < user => MemoryKind.User,
                 _ when i == layout?.DynLockPage => MemoryKind.DynamicLock,
-                _ when layout?.CfgPage is int cfg && (i == cfg || i == cfg + 1) => MemoryKind.Configuration,
+                _ when layout?.CfgPage is int cfg && (i == cfg || i == cfg + 1) => MemoryKind.Config,
                 // PWD and PACK follow the two configuration pages.
-                _ when layout?.CfgPage is int cfg2 && (i == cfg2 + 2 || i == cfg2 + 3) => MemoryKind.Security,
-                _ => MemoryKind.Reserved
+                _ when layout?.CfgPage is int cfg2 && (i == cfg2 + 2 || i == cfg2 + 3) => MemoryKind.Password,
+                _ => MemoryKind.Data
             };
         return kinds;
     }

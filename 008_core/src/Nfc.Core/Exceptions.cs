@@ -24,6 +24,9 @@ public class TagProtectedException : NfcException
 
 public class CapacityExceededException : NfcException
 {
+    public CapacityExceededException(int required, int capacity)
+        : base(Translator.T("err_capacity", required, capacity)) => (Required, Capacity) = (required, capacity);
+
     public int Required { get; }
     public int Capacity { get; }
 }

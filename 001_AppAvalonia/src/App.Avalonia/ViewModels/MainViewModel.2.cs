@@ -3,14 +3,12 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Nfc.Core.Localization;
-using Nfc.Core.Monitoring;
 using Nfc.Core.Ndef;
 using Nfc.Core.Records;
 using Nfc.Core.Signals;
 using Nfc.Licensing;
 using Nfc.Reader.Pcsc;
 using Nfc.Tags;
-using Nfc.Tags.MifareClassic;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -33,30 +31,6 @@ public partial class MainViewModel : ObservableObject
     ];
     private static readonly int DefaultCapacity = KnownTags.Max(k => k.Capacity);
     private static readonly TimeSpan FlashDuration = TimeSpan.FromSeconds(1);
-
-    [ObservableProperty]
-    private bool _useKeyDictionary;
-
-    [ObservableProperty]
-    private string _keyDictionaryInfo = null!;
-
-    [ObservableProperty]
-    private bool _hasCustomKeyFile;
-
-    [ObservableProperty]
-    private bool _hasMifareSectors;
-
-    [ObservableProperty]
-    private int _inspectorPaneIndex;
-
-    [ObservableProperty]
-    private IReadOnlyList<PhoneRow> _phoneRows = [];
-
-    [ObservableProperty]
-    private IReadOnlyList<string> _phoneNotes = [];
-
-    [ObservableProperty]
-    private bool _hasPhonePreview;
 
     partial void OnSelectedLanguageChanged(LanguageInfo value)
     {

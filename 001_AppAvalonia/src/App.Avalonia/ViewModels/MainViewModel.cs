@@ -42,7 +42,7 @@ public partial class MainViewModel : ObservableObject
     private IReadOnlyList<string> _readers = Array.Empty<string>();
 
     private readonly SignalService _signals;
-    private SignalSettings _signalSettings = null!;
+    private SignalSettings _signalSettings = default;
     private int _retries; // ayarlardaki yeniden deneme sayısı (0–5)
     private string _readyText;
 

@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.ComponentModel;
 using App.Avalonia;
-using App.Avalonia.Models;
-using App.Avalonia.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using global::Avalonia.Threading;
@@ -16,11 +14,9 @@ using Nfc.Core.Licensing;
 using Nfc.Core.Ndef;
 using Nfc.Core.Records;
 using Nfc.Core.Signals;
-using Nfc.Core.Standards;
 using Nfc.Licensing;
 using Nfc.Core.Tags;
 using Nfc.Core.Localization;
-using Nfc.Core.Writing;
 using Nfc.Records;
 using Nfc.Reader.Hid;
 using Nfc.Reader.Pcsc;
@@ -271,7 +267,7 @@ public partial class MainViewModel : ObservableObject
         catch (NfcException ex)
         {
             StateText = Translator.T("vm_error", ex.Message);
-            _signals.Notify(SignalKind.Failure);
+            _signals.Notify(SignalKind.Error);
         }
         catch (Exception ex) { StateText = Translator.T("vm_reader_error", ex.Message); } // čtečka vypadla za jízdy
         finally
@@ -372,18 +368,18 @@ public partial class MainViewModel : ObservableObject
         }
 
         // Stav podpisu zjištěný od čipu má přednost; jinak se ověří podpis z dumpu proti UID.
-        var sigStatus = info?.Chip?.SignatureStatus is { } s && s != SignatureStatus.Unknown ? s
-                      : im.Signature is { Length: 32 } r ? NxpSignature.Verify(im.Uid, r) ? SignatureStatus.Valid : SignatureStatus.Invalid
-                      : SignatureStatus.Unknown;
+        var sigStatus = info?.Chip?.SignatureStatus is { } s && s != SignatureStatus.NotSupported ? s
+                      : im.Signature is { Length: 32 } r ? NxpSignature.Verify(im.Uid, r) ? SignatureStatus.ValidNxp : SignatureStatus.Invalid
+                      : SignatureStatus.NotSupported;
         var counterStatus = FormatCounterStatus(info?.Chip, im.Counter);
         if (!advanced)
         {
-            if (sigStatus != SignatureStatus.Unknown || counterStatus.Length > 0)
+            if (sigStatus != SignatureStatus.NotSupported || counterStatus.Length > 0)
                 sb.AppendLine(Translator.T("insp_adv_locked"));
         }
         else
         {
-            if (sigStatus != SignatureStatus.Unknown) sb.AppendLine(FormatSignatureStatus(sigStatus));
+            if (sigStatus != SignatureStatus.NotSupported) sb.AppendLine(FormatSignatureStatus(sigStatus));
             if (counterStatus.Length > 0) sb.AppendLine(counterStatus);
         }
         sb.AppendLine(Translator.T("insp_units", im.UnitCount, im.UnitSize, im.Readable.Count(r => !r)));
@@ -414,19 +410,19 @@ public partial class MainViewModel : ObservableObject
     {
         var list = new List<string>();
         if (f.HasFlag(TagFeatures.Password)) list.Add(Translator.T("feat_password"));
-        if (f.HasFlag(TagFeatures.PwdReadableWhenXferDis)) list.Add(Translator.T("feat_separate_read_pw"));
-        if (f.HasFlag(TagFeatures.Lock)) list.Add(Translator.T("feat_lock"));
-        if (f.HasFlag(TagFeatures.ReadCounter)) list.Add(Translator.T("feat_counter"));
-        if (f.HasFlag(TagFeatures.Signature)) list.Add(Translator.T("feat_signature"));
-        if (f.HasFlag(TagFeatures.Mirror)) list.Add(Translator.T("feat_mirror"));
-        if (f.HasFlag(TagFeatures.AuthLimit)) list.Add(Translator.T("feat_adv_pw"));
-        if (f.HasFlag(TagFeatures.AuthConfigLockable)) list.Add(Translator.T("feat_cfglock"));
+        if (f.HasFlag(TagFeatures.SeparateReadPassword)) list.Add(Translator.T("feat_separate_read_pw"));
+        if (f.HasFlag(TagFeatures.PermanentLock)) list.Add(Translator.T("feat_lock"));
+        if (f.HasFlag(TagFeatures.Counter)) list.Add(Translator.T("feat_counter"));
+        if (f.HasFlag(TagFeatures.OriginalitySignature)) list.Add(Translator.T("feat_signature"));
+        if (f.HasFlag(TagFeatures.UidMirror)) list.Add(Translator.T("feat_mirror"));
+        if (f.HasFlag(TagFeatures.AdvancedPassword)) list.Add(Translator.T("feat_adv_pw"));
+        if (f.HasFlag(TagFeatures.ConfigLock)) list.Add(Translator.T("feat_cfglock"));
         return list.Count == 0 ? Translator.T("feat_none") : string.Join(", ", list);
     }
 
     private static string FormatSignatureStatus(SignatureStatus status) => status switch
     {
-        SignatureStatus.Valid => Translator.T("insp_sig_valid"),
+        SignatureStatus.ValidNxp => Translator.T("insp_sig_valid"),
         SignatureStatus.Invalid => Translator.T("insp_sig_invalid"),
         _ => ""
     };
@@ -439,7 +435,7 @@ public partial class MainViewModel : ObservableObject
                 ? Translator.T("insp_cnt_value_pw", c, c.ToString("X6"))
                 : Translator.T("insp_cnt_value", c, c.ToString("X6"));
 
-        if (chip?.Supports(TagFeatures.ReadCounter) != true) return "";
+        if (chip?.Supports(TagFeatures.Counter) != true) return "";
         if (!chip.CounterEnabled) return Translator.T("insp_cnt_disabled");
         return chip.CounterPasswordProtected ? Translator.T("insp_cnt_locked") : Translator.T("insp_cnt_enabled");
     }

@@ -27,7 +27,7 @@ public partial class MainViewModel : ObservableObject
             ProtectionKind.Password => "password",
             ProtectionKind.ReadWritePassword => "read-write-password",
             ProtectionKind.Permanent => "permanent",
-            ProtectionKind.ReadPasswordPermanent => "read-password-permanent",
+            ProtectionKind.ReadPasswordAndPermanent => "read-password-permanent",
             _ => "none"
         };
         bool protCounter = EnableCounter && ProtectCounterWithPassword;
@@ -141,7 +141,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     public ProtectionKind SelectedProtectionKind =>
-        ProtectReadPassword && ProtectPermanentLock ? ProtectionKind.ReadPasswordPermanent
+        ProtectReadPassword && ProtectPermanentLock ? ProtectionKind.ReadPasswordAndPermanent
         : ProtectReadPassword ? ProtectionKind.ReadWritePassword
         : ProtectPermanentLock ? ProtectionKind.Permanent
         : ProtectWritePassword ? ProtectionKind.Password
@@ -166,7 +166,7 @@ public partial class MainViewModel : ObservableObject
                 ProtectionKind.Password => T("prot_info_pw"),
                 ProtectionKind.ReadWritePassword => T("prot_info_rwpw"),
                 ProtectionKind.Permanent => T("prot_info_perm"),
-                ProtectionKind.ReadPasswordPermanent => T("prot_info_rwperm"),
+                ProtectionKind.ReadPasswordAndPermanent => T("prot_info_rwperm"),
                 _ => T("prot_info_none"),
             };
             var info = mode;
@@ -233,7 +233,7 @@ public partial class MainViewModel : ObservableObject
         var selected = SelectedProtectionKind;
         bool protectionNeedsPassword = selected == ProtectionKind.Password
             || selected == ProtectionKind.ReadWritePassword
-            || selected == ProtectionKind.ReadPasswordPermanent;
+            || selected == ProtectionKind.ReadPasswordAndPermanent;
         bool counterNeedsPassword = EnableCounter && ProtectCounterWithPassword;
         bool requireBatchPassword = protectionNeedsPassword || counterNeedsPassword;
 
@@ -260,12 +260,12 @@ public partial class MainViewModel : ObservableObject
             ProtectionKind.Password => await Confirm(T("confirm_password", what), T("confirm_password_yes")),
             ProtectionKind.ReadWritePassword => await Confirm(T("confirm_rw_password", what), T("confirm_password_yes")),
             ProtectionKind.Permanent => await Confirm(T("confirm_lock", what), T("confirm_lock_yes")),
-            ProtectionKind.ReadPasswordPermanent => await Confirm(T("confirm_rw_lock", what), T("confirm_lock_yes")),
+            ProtectionKind.ReadPasswordAndPermanent => await Confirm(T("confirm_rw_lock", what), T("confirm_lock_yes")),
             _ when EnableCounter && ProtectCounterWithPassword => await Confirm(T("confirm_cnt_password", what), T("confirm_password_yes")),
             _ => true,
         };
         // Second, separate confirmation: only surfaced when an auth limit will actually apply.
-        if (go && AuthLimit > 0 && SelectedProtectionKind is ProtectionKind.Password or ProtectionKind.ReadWritePassword or ProtectionKind.ReadPasswordPermanent)
+        if (go && AuthLimit > 0 && SelectedProtectionKind is ProtectionKind.Password or ProtectionKind.ReadWritePassword or ProtectionKind.ReadPasswordAndPermanent)
             go = await Confirm(T("confirm_authlim", (int)AuthLimit), T("confirm_authlim_yes"));
         if (go && lockConfig)
             go = await Confirm(T("confirm_cfglock", what), T("confirm_lock_yes"));
@@ -296,7 +296,7 @@ public partial class MainViewModel : ObservableObject
             StateText = T("vm_choose_protection");
             return;
         }
-        bool requirePassword = mode is ProtectionKind.Password or ProtectionKind.ReadWritePassword or ProtectionKind.ReadPasswordPermanent
+        bool requirePassword = mode is ProtectionKind.Password or ProtectionKind.ReadWritePassword or ProtectionKind.ReadPasswordAndPermanent
             || EnableCounter && ProtectCounterWithPassword;
         if (!TryGetBatchPassword(requirePassword, out var pw, out var readPw)) return;
         if (requirePassword && !TryValidatePack()) return;
@@ -388,21 +388,21 @@ public partial class MainViewModel : ObservableObject
                 IdentifyQuietly(tag);
                 var info = tag.Info;
                 return new ReadResult(BuildReadInfoHeader(info), T("rd_read_protected_content"), new List<RecordItem>(), new(), info.UidHex, info.Type,
-                    DescribeProtectionState(info), T("rd_read_protected_status"), Nfc.Core.Signals.SignalKind.ReadProtected);
+                    DescribeProtectionState(info), T("rd_read_protected_status"), Nfc.Core.Signals.SignalKind.Warning);
             }
             if (!TagPassword.TryParse(ReadTabPassword, out var authPw, out var reason))
             {
                 IdentifyQuietly(tag);
                 var info = tag.Info;
                 return new ReadResult(BuildReadInfoHeader(info), reason, new List<RecordItem>(), new(), info.UidHex, info.Type,
-                    DescribeProtectionState(info), reason, Nfc.Core.Signals.SignalKind.WrongPassword);
+                    DescribeProtectionState(info), reason, Nfc.Core.Signals.SignalKind.Error);
             }
             try { tag.Authenticate(authPw); authenticated = true; }
             catch (TagAuthenticationException)
             {
                 var info = tag.Info;
                 return new ReadResult(BuildReadInfoHeader(info), T("rd_read_wrong_pw_content"), new List<RecordItem>(), new(), info.UidHex, info.Type,
-                    T("err_pw_wrong"), T("vm_error", T("err_pw_wrong")), Nfc.Core.Signals.SignalKind.WrongPassword);
+                    T("err_pw_wrong"), T("vm_error", T("err_pw_wrong")), Nfc.Core.Signals.SignalKind.Error);
             }
         }
         var ndef = tag.ReadNdef();
@@ -425,7 +425,7 @@ public partial class MainViewModel : ObservableObject
         var summary = Describe(ndef) + (unknown > 0 ? Environment.NewLine + Environment.NewLine + T("rd_unknown", (object)unknown) : "");
         var statusVm = authenticated ? T("rd_done_with_pw") : T("rd_done");
         return new ReadResult(BuildReadInfoHeader(info2), summary, items, ndef?.Records.ToList() ?? new(), info2.UidHex, info2.Type,
-            Summarize(ndef), statusVm, Nfc.Core.Signals.SignalKind.Opened);
+            Summarize(ndef), statusVm, Nfc.Core.Signals.SignalKind.Success);
     }
 
     static void IdentifyQuietly(Nfc.Core.Tags.INfcTag tag)
@@ -447,7 +447,7 @@ public partial class MainViewModel : ObservableObject
         // the opt-out default), or an access-counter with any counter info at all. Either
         // trigger appends a single hint line; an all-default tag gets no hint, just the base
         // info block.
-        bool hasSig = i.Chip is not null && i.Chip.SignatureStatus != NfcTagSignatureStatus.NotAttempted;
+        bool hasSig = i.Chip is not null && i.Chip.SignatureStatus != Nfc.Core.Tags.SignatureStatus.NotSupported;
         string cntStatus = FormatCounterStatus(i.Chip);
         if (!AdvancedFeaturesAvailable)
         {

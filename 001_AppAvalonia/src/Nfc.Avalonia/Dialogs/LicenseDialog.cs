@@ -6,7 +6,7 @@ using global::Avalonia.Interactivity;
 using global::Avalonia.Layout;
 using global::Avalonia.Media;
 using global::Avalonia.Platform.Storage;
-using App.Avalonia.Themes;
+using global::App.Avalonia.Themes;
 using Nfc.Core.Localization;
 using Nfc.Licensing;
 

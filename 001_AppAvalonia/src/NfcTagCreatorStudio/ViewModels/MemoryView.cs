@@ -15,15 +15,15 @@ public sealed record MemoryRow(string Address, string Hex, string Ascii, string 
     private static readonly Dictionary<MemoryKind, IBrush> Brushes = new()
     {
         [MemoryKind.Uid] = ThemeBrushes.Get("MemUid"),
-        [MemoryKind.LockBits] = ThemeBrushes.Get("MemLock"),
+        [MemoryKind.Lock] = ThemeBrushes.Get("MemLock"),
         [MemoryKind.CapabilityContainer] = ThemeBrushes.Get("MemCapabilityContainer"),
-        [MemoryKind.UserData] = ThemeBrushes.Get("MemUser"),
+        [MemoryKind.User] = ThemeBrushes.Get("MemUser"),
         [MemoryKind.DynamicLock] = ThemeBrushes.Get("MemLock"),
         [MemoryKind.Config] = ThemeBrushes.Get("MemConfig"),
         [MemoryKind.Password] = ThemeBrushes.Get("MemPassword"),
-        [MemoryKind.MifareDirectory] = ThemeBrushes.Get("MemMad"),
-        [MemoryKind.SectorTrailer] = ThemeBrushes.Get("MemLock"),
-        [MemoryKind.Unknown] = ThemeBrushes.Transparent,
+        [MemoryKind.Mad] = ThemeBrushes.Get("MemMad"),
+        [MemoryKind.Trailer] = ThemeBrushes.Get("MemLock"),
+        [MemoryKind.Data] = ThemeBrushes.Transparent,
     };
 
     /// <summary>0.6.2: unreadable blocks (not authenticated) are marked clearly.</summary>
@@ -47,14 +47,14 @@ public sealed record MemoryRow(string Address, string Hex, string Ascii, string 
         string kind = Translator.T(img.Kinds[i] switch
         {
             MemoryKind.Uid => "mem_uid",
-            MemoryKind.LockBits => "mem_lock",
+            MemoryKind.Lock => "mem_lock",
             MemoryKind.CapabilityContainer => "mem_cc",
-            MemoryKind.UserData => "mem_user",
+            MemoryKind.User => "mem_user",
             MemoryKind.DynamicLock => "mem_dynlock",
             MemoryKind.Config => "mem_config",
             MemoryKind.Password => "mem_password",
-            MemoryKind.MifareDirectory => "mem_mad",
-            MemoryKind.SectorTrailer => "mem_trailer",
+            MemoryKind.Mad => "mem_mad",
+            MemoryKind.Trailer => "mem_trailer",
             _ => "mem_data",
         });
         if (!ok) kind += " – " + Translator.T("mem_unreadable");

@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Nfc.Core.Records;
+using static Nfc.Core.Localization.Translator;
 
 namespace App.Avalonia;
 
@@ -62,7 +63,7 @@ public partial class MainWindow : Window
         };
         header.Children.Add(title);
         var nameRun = new Run { FontWeight = FontWeight.Bold };
-        nameRun.Bind(Run.TextProperty, new Binding("Title"));
+        nameRun.Bind(Run.TextProperty, new Binding("DisplayName"));
         title.Inlines!.Add(nameRun);
         title.Inlines.Add(" ");
         title.Inlines.Add(new Run { Text = "  –  " });
@@ -73,15 +74,15 @@ public partial class MainWindow : Window
 
         var fields = new ItemsControl();
         body.Children.Add(fields);
-        fields.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
-        fields.ItemTemplate = new FuncDataTemplate<FieldRow>((_, _) => BuildFieldRowTemplate());
+        fields.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+        fields.ItemTemplate = new FuncDataTemplate<FieldRow>((_, _) => (Control)XamlClosure_2.Build_4(null!));
 
         var error = new TextBlock();
         body.Children.Add(error);
-        error.Bind(TextBlock.TextProperty, new Binding("Error"));
+        error.Bind(TextBlock.TextProperty, new Binding("ErrorText"));
         error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("NtcsTextAlert"));
         error.TextWrapping = TextWrapping.Wrap;
-        error.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        error.Bind(Visual.IsVisibleProperty, new Binding("HasErrors"));
 
         return root;
     }

@@ -8,12 +8,10 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Nfc.Core.Android;
-using NfcTagCreatorStudio.ViewModels;
 
 namespace App.Avalonia;
 
-public class MainWindow : Window
+public partial class MainWindow : Window
 {
     private static readonly IDataTemplate FitChipTemplate =
         new FuncDataTemplate<object>((_, _) => BuildFitChip());
@@ -32,7 +30,7 @@ public class MainWindow : Window
         var chip = new Border();
         chip.Classes.Add("chip");
         chip.BindClass("fits", new Binding("Fits"), null);
-        chip.Bind(ToolTip.TipProperty, new Binding("FitTooltip"));
+        chip.Bind(ToolTip.TipProperty, new Binding("CapacityText"));
 
         var label = new TextBlock();
         chip.Child = label;

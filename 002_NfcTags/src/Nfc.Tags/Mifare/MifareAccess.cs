@@ -105,3 +105,27 @@ public static class MifareAccess
         return Nfc.Tags.MifareClassic.SectorCount(type);
     }
 }
+
+/// <summary>Which key may read, write, increment and decrement a data block.</summary>
+public sealed record DataBlockAccess(int Condition, KeyAccess Read, KeyAccess Write, KeyAccess Increment, KeyAccess Decrement);
+
+/// <summary>Which key may write key A, read and write the access bits, read and write key B.</summary>
+public sealed record TrailerAccess(int Condition, KeyAccess WriteKeyA, KeyAccess ReadAccess, KeyAccess WriteAccess, KeyAccess ReadKeyB, KeyAccess WriteKeyB)
+{
+    /// <summary>Key B can be read, so it serves as data rather than as a key.</summary>
+    public bool KeyBReadable => ReadKeyB != KeyAccess.Never;
+
+    /// <summary>No key may change the keys or the access bits any more.</summary>
+    public bool Frozen => WriteKeyA == KeyAccess.Never && WriteAccess == KeyAccess.Never && WriteKeyB == KeyAccess.Never;
+}
+
+/// <summary>A sector's access bytes (3 access bytes and the GPB) and the four group conditions they encode, null when invalid.</summary>
+public sealed record SectorAccess(int Sector, byte[] Bytes, int[]? Conditions)
+{
+    public bool Valid => Conditions is not null;
+    public byte Gpb => Bytes[3];
+    public TrailerAccess Trailer => MifareAccess.Trailer(Conditions![3]);
+
+    /// <summary>The rights data group 0-2 really grants.</summary>
+    public DataBlockAccess Data(int group) => MifareAccess.Effective(MifareAccess.Data(Conditions![group]), Trailer);
+}

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Nfc.Core.Adapters;
 using Nfc.Core.Tags;
 
 namespace Nfc.Tags;
@@ -260,10 +259,10 @@ public static class MifareClassic
             {
                 int absolute = FirstBlock(sector) + block;
                 kinds.Add(absolute == 0 ? MemoryKind.Uid
-                    : absolute == TrailerBlock(sector) ? MemoryKind.Lock
-                    : mad ? MemoryKind.Reserved
-                    : ndefSectors.Contains(sector) ? MemoryKind.NdefMessage
-                    : MemoryKind.Unusable);
+                    : absolute == TrailerBlock(sector) ? MemoryKind.Trailer
+                    : mad ? MemoryKind.Mad
+                    : ndefSectors.Contains(sector) ? MemoryKind.User
+                    : MemoryKind.Data);
             }
         }
         return kinds.ToArray();

@@ -166,7 +166,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
                 passwordProtected = acc < _layout.UserEndPage && password;
                 readProtected = passwordProtected && (cfg1 & ReadProtBit) != 0;
                 _counterPwdProtected = password && (cfg1 & 0x18) == 0x18;
-                _mirrorCfg0 = password && _layout.Features.HasFlag(TagFeatures.Mirror) ? cfg[0] : null;
+                _mirrorCfg0 = password && _layout.Features.HasFlag(TagFeatures.UidMirror) ? cfg[0] : null;
                 _mirrorPage = cfg[2];
                 configLocked = password && (cfg1 & CfgLockBit) != 0;
             }
@@ -255,7 +255,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
 
     private ChipInfo ReadSignature(ChipInfo chip)
     {
-        if (_signatureRead || !chip.Supports(TagFeatures.Signature) || _channel.Raw is null)
+        if (_signatureRead || !chip.Supports(TagFeatures.OriginalitySignature) || _channel.Raw is null)
         {
             return chip;
         }
@@ -272,7 +272,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
             return failed;
         }
         bool valid = ecc.Length == 32 && NxpSignature.Verify(Info.Uid, ecc);
-        var signed = chip with { Signature = ecc.Length == 32 ? ecc : null, SignatureStatus = valid ? SignatureStatus.Valid : SignatureStatus.Invalid };
+        var signed = chip with { Signature = ecc.Length == 32 ? ecc : null, SignatureStatus = valid ? SignatureStatus.ValidNxp : SignatureStatus.Invalid };
         Info = Info with { Chip = signed };
         return signed;
     }
@@ -836,6 +836,29 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
         Info = Info with { IsConfigLocked = true };
     }
 
+    /// <summary>
+    /// Locks the tag for good: the CC turns read-only, then the dynamic and
+    /// the static lock bytes are set.
+    /// </summary>
+    private void LockPermanently()
+    {
+        EnsureWritable();
+        EnsureFormatted();
+        var cc = _io.Read(3, 4);
+        _io.Write(3, [cc[0], cc[1], cc[2], 0x0F]);
+        if (_layout?.DynLockPage is int dynLockPage)
+        {
+            _io.Write(dynLockPage, [0xFF, 0xFF, 0xFF, 0x00]);
+        }
+        var header = _io.Read(2, 4);
+        _io.Write(2, [header[0], header[1], 0xFF, 0xFF]);
+        if (_io.Read(2, 4) is not [_, _, 0xFF, 0xFF])
+        {
+            throw new TagCommunicationException(Translator.T("err_verify_write"));
+        }
+        Info = Info with { IsWriteProtected = true };
+    }
+
     private void SetPassword(TagProtection p)
     {
         var password = p.Password!;
@@ -1007,7 +1030,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
 
     public void ConfigureMirror(TagMirror? mirror)
     {
-        bool enable = mirror is not null && mirror.Mode != MirrorMode.Off;
+        bool enable = mirror is not null && mirror.Mode != MirrorMode.None;
         if (!enable && !MirrorActive)
         {
             return;
@@ -1022,7 +1045,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
             // ... but a different one needs bits that are read-only here.
             throw new TagFormatException(Translator.T("err_mirror_cfglocked"));
         }
-        var layout = RequireFeature(TagFeatures.Mirror, "err_mirror_unsupported");
+        var layout = RequireFeature(TagFeatures.UidMirror, "err_mirror_unsupported");
         int cfg = layout.CfgPage!.Value;
         EnsureWritable();
         // Only the mirror bits and mirror page of CFG0 change, plus the counter
@@ -1143,7 +1166,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
     }
 
     /// <summary>Page I/O via pseudo-APDUs (ACS PC/SC vendor scheme).</summary>
-    private sealed class AcsPageIo(ITagChannel channel) : IPageIo
+    internal sealed class AcsPageIo(ITagChannel channel) : IPageIo
     {
         public byte[] Read(int page, int length) =>
             Command(channel, [0xFF, 0xB0, 0x00, (byte)page, (byte)length]);

@@ -22,7 +22,7 @@ public sealed class AppItem : RecordItem
         PackageRegex.IsMatch(Get("package").Trim()) ? Array.Empty<string>() : new[] { Rules.T("v_package") };
 
     public override NdefRecord Build() =>
-        new(Tnf.ExternalType, Encoding.ASCII.GetBytes(AarType), Encoding.UTF8.GetBytes(Get("package").Trim()), null);
+        new(Tnf.External, Encoding.ASCII.GetBytes(AarType), Encoding.UTF8.GetBytes(Get("package").Trim()), null);
 
     public override string PreviewText => Validate().Count == 0 ? Get("package").Trim() : "";
 
@@ -31,7 +31,7 @@ public sealed class AppItem : RecordItem
 
     public static AppItem? Parse(NdefRecord r)
     {
-        if (r.Tnf != Tnf.ExternalType || r.TypeAsString != AarType) return null;
+        if (r.Tnf != Tnf.External || r.TypeAsString != AarType) return null;
         var item = new AppItem();
         item.SetValues(new Dictionary<string, string> { ["package"] = Encoding.UTF8.GetString(r.Payload) });
         return item;

@@ -6,5 +6,5 @@ namespace Nfc.Records;
 public sealed class ContactRecordType : RecordType<ContactItem>
 {
     public ContactRecordType() : base(ContactItem.TypeIdValue, "type_contact",
-        ContactItem.Parse, NdefType.Mime) { }
+        ContactItem.Parse, Tnf.MimeMedia) { }
 }

@@ -105,7 +105,7 @@ public static class VCardParser
         var esc = false;
         foreach (var c in v)
         {
-            if (esc) { cur.Append(c); esc = false; }
+            if (esc) { cur.Append('\\').Append(c); esc = false; }
             else if (c == '\\') esc = true;
             else if (c == ';') { list.Add(Unescape(cur.ToString())); cur.Clear(); }
             else cur.Append(c);

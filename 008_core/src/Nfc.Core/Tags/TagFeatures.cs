@@ -54,4 +54,19 @@ public enum TagFeatures
     /// The tag can permanently lock its own configuration block (NTAG I2C CFGLCK).
     /// </summary>
     ConfigLock = 1 << 7,
+
+    /// <summary>
+    /// The tag holds an NFC Forum capability container.
+    /// </summary>
+    Capability = 1 << 8,
+
+    /// <summary>
+    /// The tag answers FAST_READ (a page range in one command).
+    /// </summary>
+    FastRead = 1 << 9,
+
+    /// <summary>
+    /// Dynamic lock bits sit at their default place, without a Lock Control TLV.
+    /// </summary>
+    ImplicitLock = 1 << 10,
 }

@@ -1,37 +1,26 @@
-namespace Syvarix.Core.Help;
+namespace Nfc.Core.Help;
 
 /// <summary>A run of text inside a paragraph, list item, or table cell.</summary>
-/// <param name="Kind">Whether the run is plain text, a control name, or a hyperlink.</param>
+/// <param name="Kind">Whether the run is plain text, bold, code, or a hyperlink.</param>
 /// <param name="Text">The visible text of the run.</param>
 /// <param name="Target">The hyperlink target when <paramref name="Kind"/> is <see cref="HelpInlineKind.Link"/>.</param>
 public sealed record HelpInline(HelpInlineKind Kind, string Text, string? Target = null);
 
-/// <summary>The role of a <see cref="HelpInline"/> run.</summary>
-public enum HelpInlineKind
-{
-    /// <summary>Plain prose.</summary>
-    Text,
-    /// <summary>The name of a panel element, command, or output option, shown in bold.</summary>
-    Control,
-    /// <summary>A hyperlink to another help topic (the target is the topic id).</summary>
-    Link,
-}
-
 /// <summary>A block of topic content.</summary>
 public abstract record HelpBlock;
 
-/// <summary>A heading block. <see cref="Level"/> 2 is the topic title; 3 and deeper are subheadings.</summary>
-/// <param name="Level">The heading level (2 for the topic title, 3+ for subheadings).</param>
+/// <summary>A subheading block inside a topic.</summary>
 /// <param name="Text">The heading text.</param>
-public sealed record HelpHeading(int Level, string Text) : HelpBlock;
+public sealed record HelpHeading(string Text) : HelpBlock;
 
 /// <summary>A paragraph of prose (or a note written as a paragraph).</summary>
 /// <param name="Text">The paragraph text.</param>
 public sealed record HelpParagraph(string Text) : HelpBlock;
 
-/// <summary>A bulleted list.</summary>
-/// <param name="Items">The bulleted items.</param>
-public sealed record HelpList(IReadOnlyList<string> Items) : HelpBlock;
+/// <summary>A bulleted or numbered list.</summary>
+/// <param name="Ordered">True for a numbered list.</param>
+/// <param name="Items">The list items.</param>
+public sealed record HelpList(bool Ordered, IReadOnlyList<string> Items) : HelpBlock;
 
 /// <summary>A table with a header row and data rows.</summary>
 /// <param name="Header">The header cells.</param>

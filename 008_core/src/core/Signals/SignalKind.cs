@@ -2,6 +2,8 @@ namespace Nfc.Core.Signals;
 
 public enum SignalKind
 {
+    None,
+
     Success,
 
     Warning,

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
     private Control BuildSectorAccessBanner(IServiceProvider serviceProvider)
     {
         var border = new Border { Padding = new Thickness(8, 4, 8, 4) };
-        border.Bind(Border.BackgroundProperty, new Binding("BannerBrush"));
+        border.Bind(Border.BackgroundProperty, new Binding("Background"));
 
         var dock = new DockPanel();
         border.Child = dock;
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         };
         DockPanel.SetDock(editButton, Dock.Right);
         SetLocalized(editButton, ContentControl.ContentProperty, "ui_insp_sector_edit", serviceProvider);
-        editButton.Click += OnSectorAccessClick;
+        editButton.Click += OnEditAccessBitsClick;
         SetLocalized(editButton, ToolTip.TipProperty, "ui_insp_sector_edit_tip", serviceProvider);
         dock.Children.Add(editButton);
 
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             FontFamily = new FontFamily(MonospaceFonts),
             TextWrapping = TextWrapping.Wrap
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Header"));
         details.Children.Add(title);
 
         var detail = new TextBlock
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Opacity = 0.85
         };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Keys"));
         details.Children.Add(detail);
 
         var hint = new TextBlock
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 2, 0, 0)
         };
-        hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
+        hint.Bind(TextBlock.TextProperty, new Binding("Details"));
         details.Children.Add(hint);
 
         return border;
@@ -78,29 +78,29 @@ public partial class MainWindow : Window
     private static Control BuildSectorRowTemplate()
     {
         var border = new Border { Padding = new Thickness(12, 2, 12, 2) };
-        border.Bind(Border.BackgroundProperty, new Binding("RowBrush"));
+        border.Bind(Border.BackgroundProperty, new Binding("Background"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("110,430,170,*") };
         border.Child = grid;
 
         var label = new TextBlock();
         Grid.SetColumn(label, 0);
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Address"));
         grid.Children.Add(label);
 
         var value = new TextBlock();
         Grid.SetColumn(value, 1);
-        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        value.Bind(TextBlock.TextProperty, new Binding("Hex"));
         grid.Children.Add(value);
 
         var access = new TextBlock();
         Grid.SetColumn(access, 2);
-        access.Bind(TextBlock.TextProperty, new Binding("Access"));
+        access.Bind(TextBlock.TextProperty, new Binding("Ascii"));
         grid.Children.Add(access);
 
         var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(description, 3);
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
         grid.Children.Add(description);
 
         return border;

@@ -18,7 +18,7 @@ public sealed class PaymentItem : UriRecordItem
                 new ChoiceOption("custom", "o_custom_link")])),
         FieldRow.Of(new FieldModel("account", "f_payment_account")),
         FieldRow.Of(new FieldModel("amount", "f_amount"),
-            new FieldModel("currency", "f_currency", InputText: "EUR"))
+            new FieldModel("currency", "f_currency", defaultValue: "EUR"))
     ])
     {
     }

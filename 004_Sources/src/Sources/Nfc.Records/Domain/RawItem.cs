@@ -30,7 +30,7 @@ public sealed class RawItem : RecordItem
             ]),
             new FieldModel("type", "f_raw_type", "ph_raw_type")),
         FieldRow.Of(new FieldModel("id", "f_raw_id", "ph_hex")),
-        FieldRow.Of(new FieldModel("payload", "f_raw_payload", "ph_hex", Multiline: true)),
+        FieldRow.Of(new FieldModel("payload", "f_raw_payload", "ph_hex", multiLine: true)),
     ])
     {
     }

@@ -13,8 +13,8 @@ public sealed partial class TextItem : RecordItem
 
     public TextItem() : base(TypeIdValue, "type_text",
     [
-        FieldRow.Of(new FieldModel(TypeIdValue, "f_text", Multiline: true)),
-        FieldRow.Of(new FieldModel("language", "f_text_language", InputText: Translator.Instance.Language)),
+        FieldRow.Of(new FieldModel(TypeIdValue, "f_text", multiLine: true)),
+        FieldRow.Of(new FieldModel("language", "f_text_language", defaultValue: Translator.Instance.Language)),
     ])
     {
     }

@@ -70,7 +70,7 @@ public sealed class BluetoothItem : RecordItem
 
     public static BluetoothItem? Parse(NdefRecord r)
     {
-        if (r.Tnf != Tnf.Mime
+        if (r.Tnf != Tnf.MimeMedia
             || !string.Equals(r.TypeAsString, MimeType, StringComparison.OrdinalIgnoreCase))
             return null;
         var eir = r.Payload;

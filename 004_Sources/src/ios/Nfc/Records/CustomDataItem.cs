@@ -38,7 +38,7 @@ public sealed class CustomDataItem : RecordItem
     /// <summary>Reads any MIME record with UTF-8 content back into a CustomDataItem.</summary>
     public static CustomDataItem? Parse(NdefRecord r)
     {
-        if (r.Tnf != Tnf.Mime) return null;
+        if (r.Tnf != Tnf.MimeMedia) return null;
         string content;
         try
         {

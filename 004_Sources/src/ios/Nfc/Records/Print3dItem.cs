@@ -62,7 +62,7 @@ public sealed class Print3dItem : RecordItem
 
     public static Print3dItem? Parse(NdefRecord r)
     {
-        if (r.Tnf != Tnf.Mime
+        if (r.Tnf != Tnf.MimeMedia
             || !string.Equals(r.TypeAsString, "application/json", StringComparison.OrdinalIgnoreCase))
             return null;
         try

@@ -105,7 +105,7 @@ public sealed class WifiItem : RecordItem
     /// </summary>
     public static WifiItem? Parse(NdefRecord r)
     {
-        if (r.Tnf != Tnf.Mime
+        if (r.Tnf != Tnf.MimeMedia
             || !string.Equals(r.TypeAsString, MimeType, StringComparison.OrdinalIgnoreCase))
             return null;
 

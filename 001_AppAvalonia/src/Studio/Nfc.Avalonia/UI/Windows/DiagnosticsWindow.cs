@@ -276,7 +276,7 @@ public sealed class DiagnosticsWindow : Window
             {
                 ApduKind.Connect or ApduKind.Disconnect => BlueBrush,
                 ApduKind.Raw => PurpleBrush,
-                ApduKind.Esc => OrangeBrush,
+                ApduKind.Escape => OrangeBrush,
                 ApduKind.Error => RedBrush,
                 _ => GreenBrush
             };

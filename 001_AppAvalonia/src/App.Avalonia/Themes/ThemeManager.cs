@@ -1,0 +1,91 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Nfc.Core.Localization;
+using Nfc.Core.Theming;
+
+namespace App.Avalonia.Themes;
+
+/// <summary>
+/// Puts ThemeCatalog's palette into the application resources ("Ntcs" + colour key) and into
+/// the shared <see cref="ThemeBrushes"/>; with <see cref="AppTheme.System"/> it follows the OS dark mode.
+/// </summary>
+public static class ThemeManager
+{
+    private static AppTheme _theme, _systemDark;
+    private static bool _following;
+    private static readonly List<string> FluentKeys = new();
+
+    public static void Apply(AppTheme theme, AppTheme systemDark)
+    {
+        if (Application.Current is not { } app) return;
+        (_theme, _systemDark) = (theme, systemDark);
+        var platform = app.PlatformSettings;
+        if (!_following && platform != null)
+        {
+            _following = true;
+            platform.ColorValuesChanged += (_, _) => Dispatcher.UIThread.Post(() => Apply(_theme, _systemDark));
+        }
+        bool osDark = platform?.GetColorValues().ThemeVariant == PlatformThemeVariant.Dark;
+        var palette = ThemeCatalog.Palette(ThemeCatalog.Resolve(theme, systemDark, osDark));
+        app.RequestedThemeVariant = palette.IsDark ? ThemeVariant.Dark : ThemeVariant.Light;
+        foreach (var (key, value) in palette.Colors)
+        {
+            var brush = (SolidColorBrush)ThemeBrushes.Get(key);
+            brush.Color = Color.Parse(value);
+            app.Resources["Ntcs" + key] = brush;
+        }
+        foreach (var key in FluentKeys) app.Resources.Remove(key);
+        FluentKeys.Clear();
+        foreach (var (key, value) in palette.FluentColors)
+        {
+            app.Resources[key] = Color.Parse(value);
+            FluentKeys.Add(key);
+        }
+    }
+}
+
+/// <summary>The palette's brushes for code-built views; <see cref="ThemeManager"/> recolours them in place.</summary>
+public static class ThemeBrushes
+{
+    private static readonly Dictionary<string, IBrush> Brushes = ThemeCatalog.Palette(AppTheme.Light).Colors
+        .ToDictionary(kv => kv.Key, kv => (IBrush)new SolidColorBrush(Color.Parse(kv.Value)));
+
+    public static IBrush Get(string key) => Brushes[key];
+    public static IBrush TextAlert => Get(ThemeColorKeys.TextAlert);
+    public static IBrush TextError => Get(ThemeColorKeys.TextError);
+    public static IBrush TextSuccess => Get(ThemeColorKeys.TextSuccess);
+    public static IBrush TextMuted => Get(ThemeColorKeys.TextMuted);
+    public static IBrush TextLink => Get(ThemeColorKeys.TextLink);
+    public static IBrush TextWarning => Get(ThemeColorKeys.TextWarning);
+    public static IBrush BorderSubtle => Get(ThemeColorKeys.BorderSubtle);
+    public static IBrush Transparent => global::Avalonia.Media.Brushes.Transparent;
+}
+
+/// <summary>Theme picker item: the theme's background and accent as a swatch, then its name.</summary>
+public static class ThemeSwatch
+{
+    public static IDataTemplate Template { get; } = new FuncDataTemplate<AppTheme>((theme, _) =>
+    {
+        var surface = ThemeCatalog.Palette(theme).Surface;
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Children =
+            {
+                new Border
+                {
+                    Width = 16, Height = 16, CornerRadius = new CornerRadius(3), BorderThickness = new Thickness(2),
+                    Background = SolidColorBrush.Parse(surface.Background), BorderBrush = SolidColorBrush.Parse(surface.Accent)
+                },
+                new TextBlock { Text = Translator.T(ThemeCatalog.TranslationKey(theme)), VerticalAlignment = VerticalAlignment.Center }
+            }
+        };
+    });
+}

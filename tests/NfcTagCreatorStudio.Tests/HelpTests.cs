@@ -11,7 +11,6 @@ public sealed class HelpTests
         var help = HelpCatalog.Load("en");
         Assert.All(HelpTopics.All, id => Assert.NotNull(help.Find(id)));
         Assert.All(help.InternalLinks(), link => Assert.NotNull(help.Find(link.target)));
-        Assert.Fail(string.Join(",", help.Topics.Select(t => t.Id + ":" + t.Blocks.Count + ":" + string.Join("/", t.Blocks.Select(b => b.GetType().Name[4..])))));
         Assert.Equal("Ready", Translator.T("st_ready"));
     }
 }

@@ -23,7 +23,7 @@ public static class AcsTransparent
     public static byte[] BuildTransceive(byte[] tagCommand)
     {
         var timeout = TimeoutMicroseconds;
-        List<byte> body = [0x5F, 0x46, 0x04, (byte)(timeout >> 24), (byte)(timeout >> 16), (byte)(timeout >> 8), (byte)timeout, 0x95, (byte)tagCommand.Length];
+        List<byte> body = [0x5F, 0x46, 0x04, (byte)timeout, (byte)(timeout >> 8), (byte)(timeout >> 16), (byte)(timeout >> 24), 0x95, (byte)tagCommand.Length];
         body.AddRange(tagCommand);
         var bodyBytes = body.ToArray();
 

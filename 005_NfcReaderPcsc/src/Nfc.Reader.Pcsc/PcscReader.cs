@@ -3,6 +3,7 @@ using Nfc.Core.Diagnostics;
 using Nfc.Core.Localization;
 using Nfc.Core.Reader;
 using PCSC;
+using PCSC.Exceptions;
 
 namespace Nfc.Reader.Pcsc;
 
@@ -10,7 +11,7 @@ namespace Nfc.Reader.Pcsc;
 /// NFC reader adapter over PC/SC: polls the chosen reader for a tag and hands out a
 /// logging tag channel.
 /// </summary>
-public sealed partial class PcscReader : INfcReader
+public sealed partial class PcscReader : INfcReader, IDisposable
 {
     private readonly ISCardContext _context;
 
@@ -52,6 +53,19 @@ public sealed partial class PcscReader : INfcReader
             probe.Dispose();
 
             await Task.Delay(PollInterval, ct).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Connects to the tag on the reader; null when no tag answers.</summary>
+    private ITagChannel? TryConnect()
+    {
+        try
+        {
+            return new PcscTagChannel(_context.ConnectReader(Name, SCardShareMode.Shared, SCardProtocol.Any));
+        }
+        catch (PCSCException)
+        {
+            return null;
         }
     }
 

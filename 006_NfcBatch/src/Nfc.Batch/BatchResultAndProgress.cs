@@ -13,3 +13,9 @@ public sealed record BatchProgress(BatchState State, int? Target, int Succeeded,
 	/// <summary>Gets the number of tags remaining to process</summary>
 	public int? Remaining => Target == null ? null : Math.Max(0, Target.GetValueOrDefault() - Succeeded);
 }
+
+/// <summary>The outcome of one tag</summary>
+public enum TagResultKind { Succeeded, Failed, Skipped }
+
+/// <summary>What a batch is doing</summary>
+public enum BatchState { Idle, WaitingForTag, Writing, WaitingForRemoval, Done, Stopped }

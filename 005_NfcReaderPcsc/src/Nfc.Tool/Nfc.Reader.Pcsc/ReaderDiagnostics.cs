@@ -70,7 +70,7 @@ public static class ReaderDiagnostics
         sb.AppendLine($"2. URZĄDZENIA USB SPOZA PC/SC – HID / PORTY SZEREGOWE ({devices.Count})");
         sb.AppendLine("------------------------------------------------------------------------");
 
-        var candidates = devices.Where(d => d.Classification.Support != NfcDeviceSupport.None).ToList();
+        var candidates = devices.Where(d => d.Classification.Support != NfcDeviceSupport.NotNfc).ToList();
         sb.AppendLine($"Możliwe czytniki NFC/RFID ({candidates.Count}):");
         if (candidates.Count == 0)
         {
@@ -81,11 +81,11 @@ public static class ReaderDiagnostics
         {
             var verdict = device.Classification.Support switch
             {
-                NfcDeviceSupport.UnsupportedKeyboardNfc =>
+                NfcDeviceSupport.KeyboardWedge =>
                     "NIEOBSŁUGIWANY – czytnik UID w trybie klawiatury, nie zapisuje tagów",
-                NfcDeviceSupport.UnsupportedSerialNfc =>
+                NfcDeviceSupport.SerialBridge =>
                     "port szeregowy – ewentualny moduł NFC (PN532/RC522) nieobsługiwany",
-                NfcDeviceSupport.PcScReader =>
+                NfcDeviceSupport.PcscReader =>
                     "czytnik PC/SC – powinien być widoczny w sekcji 1",
                 _ => "",
             };

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
@@ -66,7 +67,7 @@ public sealed class CoreTests
     public void Workspace_config_refuses_foreign_or_newer_files(string json)
         => Assert.Throws<ConfigException>(() => WorkspaceConfigSerializer.Parse(json));
 
-    [Fact]
+    [AvaloniaFact] // on the UI thread: open windows re-label themselves when the language changes
     public void Translator_falls_back_to_english_then_to_the_key()
     {
         var english = Translator.T("err_pw_wrong");

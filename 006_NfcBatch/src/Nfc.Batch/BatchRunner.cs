@@ -33,7 +33,7 @@ public sealed class BatchRunner(INfcReader reader, BatchOptions options) {
 			if (options.WipeBeforeWrite)
 				tag.Wipe();
 			write(tag);
-			if (options.Mirror is { } mirror && tag is IMirrorTag mirrored)
+			if (options.WipeBeforeWrite && options.Mirror is { } mirror && tag is IMirrorTag mirrored)
 				mirrored.ConfigureMirror(mirror);
 			tag.Protect(options.Protection);
 			return null;

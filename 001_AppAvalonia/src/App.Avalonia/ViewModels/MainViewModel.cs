@@ -499,4 +499,13 @@ public partial class MainViewModel : ObservableObject
         RefreshPhonePreview();
         UpdateDirty(); // kaydedilmemiş değişiklik işaretini güncelle
     }
+
+    // Geçerli her kayıt için telefon satırı; notlar tüm mesaja ait.
+    private void RefreshPhonePreview()
+    {
+        var rows = Workspace.Items.Select(it => it.PhoneBehavior is { } b ? new PhoneRow(it.DisplayName, b) : null).OfType<PhoneRow>().ToList();
+        PhoneRows = rows;
+        PhoneNotes = PhoneBehaviors.MessageNotes(rows.Select(r => r.Behavior).ToList()).Select(k => Translator.T(k)).ToList();
+        HasPhonePreview = rows.Count > 0;
+    }
 }

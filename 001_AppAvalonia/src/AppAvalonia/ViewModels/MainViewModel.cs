@@ -450,6 +450,86 @@ public partial class MainViewModel : ObservableObject
         BuildMifareSectors();
     }
 
+    // ── MIFARE: sektory, klíče, přístupové podmínky ───────────────────────
+
+    private void BuildMifareSectors()
+    {
+        MifareSectors.Clear();
+        if (_image is { UnitSize: 16 } im && MifareAccess.SectorCountFromBlocks(im.UnitCount) is { } sectors)
+            for (var s = 0; s < sectors; s++) MifareSectors.Add(MifareSectorRow.From(im, s));
+        HasMifareSectors = MifareSectors.Count > 0;
+    }
+
+    /// <summary>Nalezené klíče po sektorech jako jeden řádek prohlížeče; null mimo MIFARE.</summary>
+    private static string? MifareKeysSummary(TagMemoryImage im) => im.SectorKeys is { Count: > 0 } keys
+        ? Translator.T("insp_mfc_keys", string.Join("  ", keys.Select(k => $"S{k.Sector:D2}:{(k.KeyA is null ? "–" : "A")}{(k.KeyB is null ? "–" : "B")}")))
+        : null;
+
+    private static string Key(KeyAccess k) => Translator.T(k switch
+    {
+        KeyAccess.KeyA => "mfs_key_a",
+        KeyAccess.KeyB => "mfs_key_b",
+        KeyAccess.KeyAB => "mfs_key_ab",
+        _ => "mfs_key_never",
+    });
+
+    public static string DescribeData(DataBlockAccess d) =>
+        Translator.T("mfs_data_access", Key(d.Read), Key(d.Write), Key(d.Increment), Key(d.Decrement));
+
+    public static string DescribeTrailer(TrailerAccess t) =>
+        Translator.T("mfs_trailer_access", Key(t.WriteKeyA), Key(t.ReadAccess), Key(t.WriteAccess), Key(t.ReadKeyB), Key(t.WriteKeyB));
+
+    /// <summary>Podmínky celého sektoru po skupinách bloků, s varováními trailera.</summary>
+    public static string DescribeSector(SectorAccess a)
+    {
+        if (!a.Valid) return Translator.T("mfa_invalid");
+        var lines = Enumerable.Range(0, 3).Select(g =>
+        {
+            var (first, last) = MifareAccess.GroupBlocks(a.Sector, g);
+            return $"{(first == last ? Translator.T("mfs_block", first) : Translator.T("mfs_blocks", first, last))}: {DescribeData(a.Data(g))}";
+        }).ToList();
+        lines.Add($"{Translator.T("mfs_trailer", MifareAccess.GroupBlocks(a.Sector, 3).First)}: {DescribeTrailer(a.Trailer)}");
+        if (a.Trailer.KeyBReadable) lines.Add("⚠ " + Translator.T("mfs_keyb_readable"));
+        if (a.Trailer.Frozen) lines.Add("⚠ " + Translator.T("mfs_frozen"));
+        return string.Join(Environment.NewLine, lines);
+    }
+
+    // ── slovník klíčů ─────────────────────────────────────────────────────
+
+    /// <summary>Slovník pro čtení paměti: vestavěné klíče a načtený soubor; null, když je slovník vypnutý.</summary>
+    private MifareKeyDictionary? ActiveKeyDictionary => UseKeyDictionary ? new MifareKeyDictionary(_customKeys) : null;
+
+    private void InitKeyDictionary()
+    {
+        var settings = AppSettings.Load();
+        _loadingKeySettings = true;
+        UseKeyDictionary = settings.MifareKeyDictionaryEnabled;
+        _loadingKeySettings = false;
+        try
+        {
+            if (settings.MifareKeyFile is { } path && File.Exists(path) && MifareKeyDictionary.Parse(File.ReadAllText(path)) is { Count: > 0 } keys)
+                (_customKeys, _customKeyFileName, HasCustomKeyFile) = (keys, Path.GetFileName(path), true);
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+        UpdateKeyDictionaryInfo();
+    }
+
+    /// <summary>Načte vlastní soubor klíčů (.dic/.keys/.txt) a zapamatuje si ho.</summary>
+    public void LoadKeyDictionary(string? path, string name, string text)
+    {
+        var keys = MifareKeyDictionary.Parse(text);
+        if (keys.Count == 0) { StateText = Translator.T("insp_dict_empty", name); return; }
+        (_customKeys, _customKeyFileName, HasCustomKeyFile) = (keys, name, true);
+        if (path is not null) AppSettings.Update(s => s.MifareKeyFile = path);
+        UpdateKeyDictionaryInfo();
+        StateText = Translator.T("insp_dict_loaded", keys.Count, name);
+    }
+
+    private void UpdateKeyDictionaryInfo() => KeyDictionaryInfo = _customKeyFileName is null
+        ? Translator.T("insp_dict_builtin", MifareKeyDictionary.BuiltIn.Keys.Count)
+        : Translator.T("insp_dict_custom", new MifareKeyDictionary(_customKeys).Keys.Count, _customKeyFileName);
+
     [RelayCommand]
     private void ClearHistory() => ReadHistory.Clear();
 
@@ -510,6 +590,14 @@ public partial class MainViewModel : ObservableObject
         ProtectTagsCommand.NotifyCanExecuteChanged();
         RefreshLicensedFeatures();
         Refresh();
+    }
+
+    public bool AdvancedFeaturesAvailable => AppLicense.Service.IsFeatureAvailable(LicenseFeature.AdvancedFeatures);
+
+    private void RefreshLicensedFeatures()
+    {
+        OnPropertyChanged(nameof(AdvancedFeaturesAvailable));
+        RefreshInspectorTexts();
     }
 
     private void RefreshDemoLimit(int size) => DemoTooBig = IsDemo && size > 80;

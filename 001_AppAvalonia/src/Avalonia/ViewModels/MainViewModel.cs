@@ -11,6 +11,9 @@ using static Nfc.Core.Localization.Translator;
 using Nfc.Core.Reader;
 using Nfc.Core.Tags;
 using Nfc.Tags;
+using Nfc.Core.Licensing;
+using Nfc.Core.Signals;
+using Nfc.Reader.Pcsc;
 
 namespace App.Avalonia.ViewModels;
 
@@ -333,6 +336,77 @@ public partial class MainViewModel : ObservableObject
         _cts.Cancel();
     }
 
+    /// <summary>Runs one verb on the tags through the batch runner, reporting each tag and the progress.</summary>
+    async Task RunBatchAsync(BatchOperation op, byte[]? password, byte[]? readPassword = null)
+    {
+        _verbKey = op switch
+        {
+            BatchOperation.Wipe => "verb_erased",
+            BatchOperation.RemovePassword => "verb_unlocked",
+            BatchOperation.Protect => "verb_protected",
+            BatchOperation.Clone => "verb_cloned",
+            BatchOperation.DisableCounter => "verb_counter_off",
+            _ => "verb_programmed",
+        };
+        TagPack.TryParse(Pack, out var pack, out _);
+        var protection = op is BatchOperation.Program or BatchOperation.Protect
+            ? new TagProtection(SelectedProtectionKind, password, readPassword, EnableCounter, EnableCounter && ProtectCounterWithPassword,
+                AuthPage == 4 ? null : (int)AuthPage, (int)AuthLimit, pack, LockConfiguration && !ProtectPermanentLock)
+            : TagProtection.None;
+        var options = new BatchOptions
+        {
+            Target = !IsSeries ? 1 : Unlimited ? null : (int)Count,
+            WipeBeforeWrite = WipeBeforeWrite,
+            Mirror = Workspace.BuildMirror(),
+            Protection = protection,
+            Password = password,
+            Retries = _retries,
+            MaxDataBytes = IsDemo ? DemoLimits.MaxDataBytes : null,
+            AllowProtection = !IsDemo,
+        };
+        Action<INfcTag> operation = op switch
+        {
+            BatchOperation.Wipe => tag => tag.Wipe(),
+            BatchOperation.RemovePassword => tag => tag.RemovePasswordProtection(),
+            BatchOperation.DisableCounter => tag => (tag as ICounterTag ?? throw new TagFormatException(T("err_cnt_unsupported"))).DisableCounter(),
+            _ => tag => tag.Protect(protection),
+        };
+        var message = op == BatchOperation.Program ? Workspace.BuildMessage() : null;
+        _cts = new CancellationTokenSource();
+        IsBusy = true;
+        try
+        {
+            using var reader = new PcscReader(SelectedReader);
+            var runner = new BatchRunner(reader, options);
+            var ct = _cts.Token;
+            void Progress(BatchProgress p) => Dispatcher.UIThread.Post(() => ShowProgress(p));
+            void Done(TagResult r) => Dispatcher.UIThread.Post(() =>
+            {
+                Log.Insert(0, $"{r.Time:HH:mm:ss}  #{r.Index}  {r.Uid}  {Label(r.Kind)}{(r.Message is null ? "" : " – " + r.Message)}");
+                FlashResult(r.Kind);
+                _signals.Notify(r.Kind switch { TagResultKind.Succeeded => SignalKind.Success, TagResultKind.Failed => SignalKind.Error, _ => SignalKind.Warning });
+            });
+            await Task.Run(() => op switch
+            {
+                BatchOperation.Program => runner.ProgramAsync(message!, Done, Progress, ct),
+                BatchOperation.Clone => runner.CloneAsync(_cloneData!, Done, Progress, ct),
+                _ => runner.RunAsync(operation, Done, Progress, ct),
+            });
+        }
+        catch (NfcException ex)
+        {
+            StateText = T("vm_error", ex.Message);
+            _signals.Notify(SignalKind.Error);
+        }
+        catch (Exception ex) { StateText = T("vm_reader_error", ex.Message); }
+        finally
+        {
+            IsBusy = false;
+            _cts?.Dispose();
+            _cts = null;
+        }
+    }
+
     void ShowProgress(BatchProgress p)
     {
         _lastProgress = p;
@@ -376,6 +450,51 @@ public partial class MainViewModel : ObservableObject
     }
 
     bool CanRead() => !IsBusy;
+
+    /// <summary>Reads the tag on the reader into the Read tab and the history; with ContinuousRead, tag after tag until stopped.</summary>
+    [RelayCommand(CanExecute = nameof(CanRead))]
+    async Task ReadTagAsync()
+    {
+        _cts = ContinuousRead ? new CancellationTokenSource() : new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        _userStopped = false;
+        IsBusy = true;
+        var ct = _cts.Token;
+        try
+        {
+            using var reader = new PcscReader(SelectedReader);
+            do
+            {
+                StateText = T("st_place");
+                using (var channel = await reader.WaitForTagAsync(ct))
+                {
+                    try
+                    {
+                        var r = await Task.Run(() => ReadOnce(channel), ct);
+                        (ReadInfo, ReadContent, _readItems, _readRecords, HasReadItems) = (r.Info, r.Content, r.Items, r.Records, r.Records.Count > 0);
+                        ReadHistory.Insert(0, new ReadHistoryEntry(DateTime.Now, r.Uid, r.Type, r.Signal == SignalKind.Success, r.Summary));
+                        StateText = r.StatusText;
+                        _signals.Notify(r.Signal);
+                    }
+                    catch (NfcException ex)
+                    {
+                        ReadHistory.Insert(0, new ReadHistoryEntry(DateTime.Now, "", "", false, ex.Message));
+                        StateText = T("vm_error", ex.Message);
+                        _signals.Notify(SignalKind.Error);
+                    }
+                }
+                if (ContinuousRead) await reader.WaitForRemovalAsync(ct);
+            } while (ContinuousRead);
+        }
+        catch (OperationCanceledException) { StateText = _userStopped ? T("st_stopped") : T("rd_timeout"); }
+        catch (NfcException ex) { StateText = T("vm_error", ex.Message); }
+        catch (Exception ex) { StateText = T("vm_reader_error", ex.Message); }
+        finally
+        {
+            IsBusy = false;
+            _cts?.Dispose();
+            _cts = null;
+        }
+    }
 
     ReadResult ReadOnce(ITagChannel channel)
     {

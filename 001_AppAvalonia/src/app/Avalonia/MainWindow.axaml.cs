@@ -92,7 +92,8 @@ public partial class MainWindow : Window
         var button = new Button { Content = glyph };
         button.Classes.Add("icon");
         ToolTip.SetTip(button, T(tipKey));
-        button.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext." + commandName));
+        button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
+            { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
         button.Bind(Button.CommandParameterProperty, new Binding());
         return button;
     }

@@ -1,0 +1,87 @@
+using System.Reflection;
+using App.Avalonia;
+using App.Avalonia.ViewModels;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Nfc.Core.Help;
+using Nfc.Core.Records;
+
+[assembly: AvaloniaTestApplication(typeof(NfcTagCreatorStudio.Tests.AppTestsApp))]
+
+namespace NfcTagCreatorStudio.Tests;
+
+/// <summary>The app as the start builds it, headless; settings go to a fresh folder.</summary>
+public static class AppTestsApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("ntcs").FullName);
+        return AppBuilder.Configure<App.Avalonia.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}
+
+public class AppTests
+{
+    [AvaloniaFact]
+    public void App_starts_the_main_window_with_the_real_view_model()
+    {
+        Assert.IsType<App.Avalonia.App>(Application.Current);
+        Assert.True(Application.Current!.TryGetResource("NtcsTextAlert", null, out _));   // theme applied on start
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<MainViewModel>(window.DataContext);
+        Assert.Equal(3, window.GetLogicalDescendants().OfType<TabControl>().First().ItemCount);
+        Assert.Equal(3, window.GetLogicalDescendants().OfType<Menu>().Single().ItemCount);
+
+        vm.AddItemCommand.Execute(null);   // the record template shows the record's field rows
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBox>(), t => t.DataContext is FieldModel);
+    }
+
+    [AvaloniaFact]
+    public void F1_opens_the_manual_at_the_tab_in_view()
+    {
+        var window = new MainWindow();
+        window.Show();
+        ((MainViewModel)window.DataContext!).SelectedTabIndex = 2;
+        window.KeyPressQwerty(PhysicalKey.F1, RawInputModifiers.None);
+        var help = (Window)typeof(HelpWindow).GetField("_open", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        Assert.Equal("inspector", Assert.IsType<HelpTopic>(help.GetLogicalDescendants().OfType<ListBox>().Single().SelectedItem).Id);
+        HelpWindow.CloseIfOpen();
+    }
+
+    [AvaloniaTheory]
+    [InlineData("settings"), InlineData("licence"), InlineData("about"), InlineData("access"), InlineData("unsaved"), InlineData("diagnostics")]
+    public void Every_dialog_opens(string name)
+    {
+        Window dialog = name switch
+        {
+            "settings" => new SettingsDialog(),
+            "licence" => new LicenseDialog(),
+            "about" => new AboutDialog(),
+            "access" => new AccessBitsDialog(1, [0xFF, 0x07, 0x80, 0x69]),
+            "unsaved" => new UnsavedChangesDialog("work.json"),
+            _ => new DiagnosticsWindow(),
+        };
+        dialog.Show();
+        Assert.True(dialog.IsVisible);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Closing_the_unsaved_changes_prompt_cancels()
+    {
+        var owner = new Window();
+        owner.Show();
+        var dialog = new UnsavedChangesDialog("work.json");
+        var answer = dialog.ShowDialog<UnsavedChoice>(owner);
+        dialog.Close();
+        Assert.Equal(UnsavedChoice.Cancel, await answer);
+    }
+}

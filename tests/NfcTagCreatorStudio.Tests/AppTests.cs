@@ -22,6 +22,7 @@ public static class AppTestsApp
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("ntcs").FullName);
+        AppSettings.Update(s => s.RevocationListUrl = "http://127.0.0.1:9/"); // the online check stays on this machine
         return AppBuilder.Configure<App.Avalonia.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }

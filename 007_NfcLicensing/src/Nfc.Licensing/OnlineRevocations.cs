@@ -2,8 +2,8 @@ namespace Nfc.Licensing;
 
 /// <summary>
 /// The signed revocation list fetched online, cached as fetched in the data directory and verified
-/// against the trusted keys on every load. A failed fetch or a list that fails verification (or is
-/// older than the cached one) leaves the cached list in force.
+/// against the trusted keys on every load. A failed fetch or a list that fails verification
+/// leaves the cached list in force.
 /// </summary>
 public sealed class OnlineRevocations(string dataDirectory, IEnumerable<string> trustedKeys)
 {
@@ -23,11 +23,11 @@ public sealed class OnlineRevocations(string dataDirectory, IEnumerable<string> 
     public async Task<bool> RefreshAsync(HttpClient http, Uri url)
     {
         var json = await http.GetStringAsync(url).ConfigureAwait(false);
-        if (!SignedRevocationList.TryVerify(json, trustedKeys, out var list) || list!.Issued < (_list?.Issued ?? DateTimeOffset.MinValue))
+        if (!SignedRevocationList.TryVerify(json, trustedKeys, out var list))
             return false;
         Directory.CreateDirectory(dataDirectory);
         await File.WriteAllTextAsync(_path, json).ConfigureAwait(false);
-        var changed = !list.Serials.SequenceEqual(Serials);
+        var changed = !list!.Serials.SequenceEqual(Serials);
         _list = list;
         return changed;
     }

@@ -137,7 +137,7 @@ public sealed class AppSettings
     public static string DataDirectory => Directory;
 
     static string Directory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "NfcTagCreatorStudio");
     static string FilePath => Path.Combine(Directory, "settings.json");
     static string AutosavePath => Path.Combine(Directory, "autosave.json");

@@ -36,8 +36,8 @@ public sealed class HelpWindow : Window
             ItemsSource = _catalog.Topics.ToList(),
             ItemTemplate = new FuncDataTemplate<HelpTopic>((t, _) => new TextBlock
             {
-                Text = t.Title, FontWeight = t.IsSectionIntro ? FontWeight.SemiBold : FontWeight.Normal,
-                Margin = new Thickness(t.IsSectionIntro ? 0 : 12, 0, 0, 0)
+                Text = t?.Title, FontWeight = t?.IsSectionIntro == true ? FontWeight.SemiBold : FontWeight.Normal,
+                Margin = new Thickness(t?.IsSectionIntro == true ? 0 : 12, 0, 0, 0)
             })
         };
         _topics.SelectionChanged += (_, _) => ShowPage(_topics.SelectedItem as HelpTopic);

@@ -128,7 +128,7 @@ internal sealed class SimTag(string path, bool classic, byte[] mem)
             [0xFF, 0xD6, 0x00, var at, var lc, .. var d] when d.Length == lc => classic
                 ? lc == 16 && WriteBlock(at, d) ? [] : Deauth()
                 : lc == 4 && !_halted && Write(at, d) ? [] : Halt(),
-            [0xFF, 0x82, 0x00, var slot, 0x06, .. var key] when slot < 2 && key.Length == 6 => SimReader.Keys[slot] = key,
+            [0xFF, 0x82, 0x00, var slot, 0x06, .. var key] when slot < 2 && key.Length == 6 => (SimReader.Keys[slot] = key)[..0], // the key is kept; the reply is 90 00 only
             [0xFF, 0x86, 0x00, 0x00, 0x05, 0x01, 0x00, var block, var type, var slot] => Authenticate(block, type, slot) ? [] : null,
             _ => Unsupported,
         };

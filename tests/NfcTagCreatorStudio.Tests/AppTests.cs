@@ -10,6 +10,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Nfc.Core.Help;
+using Nfc.Core.Localization;
 using Nfc.Core.Records;
 
 [assembly: AvaloniaTestApplication(typeof(NfcTagCreatorStudio.Tests.AppTestsApp))]
@@ -55,6 +56,32 @@ public class AppTests
         var help = (Window)typeof(HelpWindow).GetField("_open", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         Assert.Equal("inspector", Assert.IsType<HelpTopic>(help.GetLogicalDescendants().OfType<ListBox>().Single().SelectedItem).Id);
         HelpWindow.CloseIfOpen();
+    }
+
+    [AvaloniaFact]
+    public async Task Demo_greys_protection_and_window_keys_undo_and_work_is_autosaved()
+    {
+        var window = new MainWindow();
+        window.Show();
+        var vm = (MainViewModel)window.DataContext!;
+        var labels = new[] { "ui_prot_write_pw", "ui_prot_read_pw", "ui_prot_lock", "ui_prot_counter", "ui_prot_counter_pw", "ui_prot_cfglock" }.Select(k => Translator.T(k));
+        var boxes = window.GetVisualDescendants().OfType<CheckBox>().Where(c => labels.Contains(c.Content)).ToList();
+        Assert.Equal(6, boxes.Count);
+        Assert.DoesNotContain(boxes, c => c.IsEffectivelyEnabled);
+
+        vm.NewWorkspace();
+        foreach (var type in vm.RecordTypes.Take(2)) { vm.SelectedType = type; vm.AddItemCommand.Execute(null); }
+        var order = vm.Workspace.Items.ToList();
+        vm.MoveUpCommand.Execute(order[1]);
+        window.GetVisualDescendants().OfType<Button>().First().Focus();   // no record field in focus
+        window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        Assert.Equal(order, vm.Workspace.Items);
+
+        for (int i = 0; i < 50 && !(AppSettings.Load().AutosaveDirty && AppSettings.ReadAutosave() == vm.ExportJson()); i++)
+            await Task.Delay(100);
+        var next = new MainViewModel();
+        Assert.True(next.IsDirty);
+        Assert.Equal(order.Select(i => i.TypeId), next.Workspace.Items.Select(i => i.TypeId));
     }
 
     [AvaloniaTheory]

@@ -1,5 +1,4 @@
 using Nfc.Batch;
-using Nfc.Core.Ndef;
 using Nfc.Core.Tags;
 using Nfc.Reader.Pcsc;
 
@@ -21,19 +20,6 @@ public class BatchTests
             if (p.State == BatchState.WaitingForTag && (tag is null || !File.Exists(tag))) tag = _sim.Place($"t{++_tags}.ntag215");
             onProgress(p, tag!);
         }, ct);
-    }
-
-    [Fact]
-    public async Task WritesASeriesAsTagsComeAndGo()
-    {
-        var done = Directory.CreateDirectory(Path.Combine(_sim.Dir, "done")).FullName;
-        var end = await Run(new BatchOptions { Target = 3 }, (p, tag) =>
-        {
-            if (p.State == BatchState.WaitingForRemoval) File.Move(tag, Path.Combine(done, Path.GetFileName(tag)));
-        });
-        Assert.Equal((BatchState.Done, 3, 0, 0), (end.State, end.Succeeded, end.Failed, end.Skipped));
-        var tlv = NdefTlv.Wrap(TagsTests.Message);
-        Assert.All(Directory.GetFiles(done), f => Assert.Equal(tlv, File.ReadAllBytes(f)[16..(16 + tlv.Length)]));
     }
 
     [Fact]

@@ -87,7 +87,7 @@ public sealed class CoreTests
     [InlineData("FFD60027041234ABCD", false, "FFD6002704********")]            // NTAG212 / Ultralight EV1 128 B PWD page
     [InlineData("FFD6002B04FFFFFFFF", false, "FFD6002B04FFFFFFFF")]            // factory password stays readable
     [InlineData("FF82000006112233445566", false, "FF82000006************")]
-    [InlineData("FFD6000710112233445566FF078069FFFFFFFFFFFF", false, "FFD6000710************FF078069************")]
+    [InlineData("FFD6000710D3F7D3F7D3F77F078840112233445566", false, "FFD6000710D3F7D3F7D3F77F078840************")]
     public void Sanitizer_masks_passwords_and_keys(string tx, bool raw, string logged)
         => Assert.Equal(logged, ApduSanitizer.MaskTx(Convert.FromHexString(tx), raw));
 

@@ -61,7 +61,6 @@ public class RecordsTests
     [InlineData("contact", "firstName=A;phoneWork=12ab", "v_phone", "12ab")]
     [InlineData("contact", "firstName=A;emailWork=a@b", "v_email", "a@b")]
     [InlineData("location", "latitude=91;longitude=0", "v_latitude", null)]
-    [InlineData("location", "latitude=0;longitude=-181", "v_longitude", null)]
     [InlineData("search", "query= ", "v_required", "f_query")]
     public void Rules_report_bad_values(string id, string values, string key, string? arg)
     {

@@ -102,8 +102,15 @@ public partial class MainViewModel : ObservableObject
 
     private void UpdateDirty()
     {
-        if (_filesReady) IsDirty = ExportJson() != _savedJson;
+        if (!_filesReady) return;
+        IsDirty = ExportJson() != _savedJson;
+        // Autosave i během práce: krátce po poslední změně (neuložená práce přežije i pád programu).
+        _autosaveTimer ??= new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Background, (_, _) => { _autosaveTimer!.Stop(); SaveSession(); });
+        _autosaveTimer.Stop();
+        _autosaveTimer.Start();
     }
+
+    private DispatcherTimer? _autosaveTimer;
 
     /// <summary>Nový, prázdný štítek; vyprázdní i historii.</summary>
     public void NewWorkspace()

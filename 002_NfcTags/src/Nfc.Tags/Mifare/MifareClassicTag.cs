@@ -272,7 +272,9 @@ public sealed class MifareClassicTag : INfcTag, IMemoryTag
             ProtectionKind.Permanent => (DataReadOnly, TrailerFrozen),
             _ => (DataReadOnlyB, TrailerFrozen),
         };
-        WriteTrailers(data, trailer, GpbNdefRo, keyB, protection.IsPermanent ? DataReadOnly : DataWriteB);
+        // read-protected data needs key B: GPB read access bits (3-2) say "not readable" too
+        byte gpb = protection.ProtectRead ? (byte)(GpbNdefRo | 0x0C) : GpbNdefRo;
+        WriteTrailers(data, trailer, gpb, keyB, protection.IsPermanent ? DataReadOnly : DataWriteB);
         _keyB = keyB;
         RefreshState();
     }

@@ -83,11 +83,11 @@ public static class ApduSanitizer
             return Convert.ToHexString(tx.Slice(0, 5)) + "********";
         }
 
-        // Mifare Classic: Update Binary to a sector-trailer block (<block> 10 <key A> <access> <key B>).
+        // Mifare Classic: Update Binary to a sector-trailer block with key B (<block> 10 <key>).
         if (tx.Length == 21 && tx[0] == 0xFF && tx[1] == 0xD6 && tx[2] == 0x00 &&
-            tx[4] == 0x10 && IsMifareTrailerBlock(tx[3]) && !(IsPublicMifareKey(tx.Slice(5, 6)) && IsPublicMifareKey(tx.Slice(15, 6))))
+            tx[4] == 0x10 && IsMifareTrailerBlock(tx[3]) && !IsPublicMifareKey(tx.Slice(15, 6)))
         {
-            return Convert.ToHexString(tx.Slice(0, 5)) + "************" + Convert.ToHexString(tx.Slice(11, 4)) + "************";
+            return Convert.ToHexString(tx.Slice(0, 15)) + "************";
         }
 
         // PC/SC 2.0 Transmit (FF C2) carrying a Transceive (95 <len> ...):

@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Nfc.Core.Config;
 using Nfc.Core.Diagnostics;
 using Nfc.Core.Licensing;
@@ -68,14 +69,23 @@ public sealed class CoreTests
         => Assert.Throws<ConfigException>(() => WorkspaceConfigSerializer.Parse(json));
 
     [AvaloniaFact] // on the UI thread: open windows re-label themselves when the language changes
-    public void Translator_falls_back_to_english_then_to_the_key()
+    public void Translator_has_every_text_in_each_language_then_falls_back_to_the_key()
     {
-        var english = Translator.T("err_pw_wrong");
+        static string Placeholders(string text) => string.Join(",", Regex.Matches(text, @"\{\d+[^}]*\}").Select(m => m.Value).Order());
+        var english = Translator.LoadStrings("en");
+        foreach (var code in new[] { "pl", "de", "es", "fr" })
+        {
+            var strings = Translator.LoadStrings(code);
+            Assert.All(english, e =>
+            {
+                Assert.False(string.IsNullOrWhiteSpace(Assert.Contains(e.Key, strings)), $"{code}: {e.Key}");
+                Assert.Equal(Placeholders(e.Value), Placeholders(strings[e.Key]));
+            });
+        }
         Translator.Instance.Language = "pl";
         try
         {
-            Assert.NotEqual("err_pw_wrong", english);
-            Assert.Equal(english, Translator.T("err_pw_wrong"));
+            Assert.Equal(Translator.LoadStrings("pl")["err_pw_wrong"], Translator.T("err_pw_wrong"));
             Assert.Equal("no_such_key", Translator.T("no_such_key"));
         }
         finally { Translator.Instance.Language = "en"; }

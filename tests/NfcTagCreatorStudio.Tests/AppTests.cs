@@ -7,11 +7,14 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Nfc.Core.Help;
 using Nfc.Core.Localization;
 using Nfc.Core.Records;
+using Nfc.Core.Theming;
+using App.Avalonia.Themes;
 
 [assembly: AvaloniaTestApplication(typeof(NfcTagCreatorStudio.Tests.AppTestsApp))]
 
@@ -82,6 +85,19 @@ public class AppTests
         var next = new MainViewModel();
         Assert.True(next.IsDirty);
         Assert.Equal(order.Select(i => i.TypeId), next.Workspace.Items.Select(i => i.TypeId));
+    }
+
+    [AvaloniaFact]
+    public void Nord_colours_the_whole_window_and_Light_brings_white_back()
+    {
+        var window = new MainWindow();
+        window.Show();
+        ThemeManager.Apply(AppTheme.Nord, AppTheme.Dark);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Color.Parse(ThemeCatalog.Palette(AppTheme.Nord).Surface.Background), ((ISolidColorBrush)window.Background!).Color);
+        ThemeManager.Apply(AppTheme.Light, AppTheme.Dark);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Colors.White, ((ISolidColorBrush)window.Background!).Color);
     }
 
     [AvaloniaTheory]

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -5,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Styling;
+using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Nfc.Core.Localization;
 using Nfc.Core.Theming;
@@ -19,7 +21,6 @@ public static class ThemeManager
 {
     private static AppTheme _theme, _systemDark;
     private static bool _following;
-    private static readonly List<string> FluentKeys = new();
 
     public static void Apply(AppTheme theme, AppTheme systemDark)
     {
@@ -40,14 +41,20 @@ public static class ThemeManager
             brush.Color = Color.Parse(value);
             app.Resources["Ntcs" + key] = brush;
         }
-        foreach (var key in FluentKeys) app.Resources.Remove(key);
-        FluentKeys.Clear();
-        foreach (var (key, value) in palette.FluentColors)
+        // a custom dark theme becomes the dark palette of a new Fluent theme (Fluent makes its brushes from the
+        // palette once); Light and Dark get Fluent's own back
+        var fluent = new FluentTheme();
+        if (palette.FluentColors.Count > 0)
         {
-            app.Resources[key] = Color.Parse(value);
-            FluentKeys.Add(key);
+            var dark = new ColorPaletteResources();
+            foreach (var (key, value) in palette.FluentColors)   // SystemAltHighColor → AltHigh, SystemRegionColor → RegionColor
+                (Slot(key[6..^5]) ?? Slot(key[6..]))?.SetValue(dark, Color.Parse(value));
+            fluent.Palettes[ThemeVariant.Dark] = dark;
         }
+        app.Styles[app.Styles.IndexOf(app.Styles.OfType<FluentTheme>().First())] = fluent;
     }
+
+    private static PropertyInfo? Slot(string name) => typeof(ColorPaletteResources).GetProperty(name);
 }
 
 /// <summary>The palette's brushes for code-built views; <see cref="ThemeManager"/> recolours them in place.</summary>

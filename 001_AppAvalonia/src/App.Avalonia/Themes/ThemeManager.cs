@@ -21,6 +21,7 @@ public static class ThemeManager
 {
     private static AppTheme _theme, _systemDark;
     private static bool _following;
+    private static CustomFluentResources? _custom;
 
     public static void Apply(AppTheme theme, AppTheme systemDark)
     {
@@ -41,20 +42,44 @@ public static class ThemeManager
             brush.Color = Color.Parse(value);
             app.Resources["Ntcs" + key] = brush;
         }
-        // a custom dark theme becomes the dark palette of a new Fluent theme (Fluent makes its brushes from the
-        // palette once); Light and Dark get Fluent's own back
-        var fluent = new FluentTheme();
-        if (palette.FluentColors.Count > 0)
-        {
-            var dark = new ColorPaletteResources();
-            foreach (var (key, value) in palette.FluentColors)   // SystemAltHighColor → AltHigh, SystemRegionColor → RegionColor
-                (Slot(key[6..^5]) ?? Slot(key[6..]))?.SetValue(dark, Color.Parse(value));
-            fluent.Palettes[ThemeVariant.Dark] = dark;
-        }
-        app.Styles[app.Styles.IndexOf(app.Styles.OfType<FluentTheme>().First())] = fluent;
+        // a custom dark theme is the dark palette of a Fluent theme of its own, whose colours the window looks
+        // up first (Fluent makes its brushes from the palette once); Light and Dark get Fluent's own back
+        if (_custom != null) app.Resources.MergedDictionaries.Remove(_custom);
+        _custom = null;
+        if (palette.FluentColors.Count == 0) return;
+        var dark = new ColorPaletteResources();
+        foreach (var (key, value) in palette.FluentColors)   // SystemAltHighColor → AltHigh, SystemRegionColor → RegionColor
+            (Slot(key[6..^5]) ?? Slot(key[6..]))?.SetValue(dark, Color.Parse(value));
+        _custom = new CustomFluentResources(new FluentTheme { Palettes = { [ThemeVariant.Dark] = dark } });
+        app.Resources.MergedDictionaries.Add(_custom);
     }
 
     private static PropertyInfo? Slot(string name) => typeof(ColorPaletteResources).GetProperty(name);
+}
+
+/// <summary>The colours and brushes, not the control themes, of a Fluent theme that is not applied itself.</summary>
+internal sealed class CustomFluentResources(FluentTheme fluent) : ResourceProvider
+{
+    public override bool HasResources => true;
+
+    public override bool TryGetResource(object key, ThemeVariant? theme, out object? value)
+    {
+        value = null;
+        return key is string && fluent.TryGetResource(key, theme, out value);
+    }
+
+    // its accent brushes look their colour up through the application
+    protected override void OnAddOwner(IResourceHost owner)
+    {
+        ((IResourceProvider)fluent).AddOwner(owner);
+        base.OnAddOwner(owner);
+    }
+
+    protected override void OnRemoveOwner(IResourceHost owner)
+    {
+        ((IResourceProvider)fluent).RemoveOwner(owner);
+        base.OnRemoveOwner(owner);
+    }
 }
 
 /// <summary>The palette's brushes for code-built views; <see cref="ThemeManager"/> recolours them in place.</summary>

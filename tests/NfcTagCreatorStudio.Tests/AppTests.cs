@@ -56,8 +56,29 @@ public class AppTests
         window.Show();
         ((MainViewModel)window.DataContext!).SelectedTabIndex = 2;
         window.KeyPressQwerty(PhysicalKey.F1, RawInputModifiers.None);
-        var help = (Window)typeof(HelpWindow).GetField("_open", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        Assert.Equal("inspector", Assert.IsType<HelpTopic>(help.GetLogicalDescendants().OfType<ListBox>().Single().SelectedItem).Id);
+        Assert.Equal("inspector", Assert.IsType<HelpTopic>(OpenHelp.GetLogicalDescendants().OfType<ListBox>().Single().SelectedItem).Id);
+        HelpWindow.CloseIfOpen();
+    }
+
+    private static Window OpenHelp => (Window)typeof(HelpWindow).GetField("_open", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+    [AvaloniaFact]
+    public void Help_search_narrows_the_topics_and_a_link_shows_its_target()
+    {
+        HelpWindow.ShowTopic("writing");
+        var topics = OpenHelp.GetLogicalDescendants().OfType<ListBox>().Single();
+        var search = OpenHelp.GetLogicalDescendants().OfType<TextBox>().Single();
+        int all = topics.ItemCount;
+        search.Text = "access counter";
+        Assert.Equal("protection-counter", Assert.IsType<HelpTopic>(topics.SelectedItem).Id);
+        Assert.InRange(topics.ItemCount, 1, all - 1);
+        search.Text = "";
+        Assert.Equal(all, topics.ItemCount);
+
+        HelpWindow.ShowTopic("writing");
+        var link = OpenHelp.GetVisualDescendants().OfType<Button>().First(b => (b.Content as TextBlock)?.Text == "workspace");
+        link.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("workspace", Assert.IsType<HelpTopic>(topics.SelectedItem).Id);
         HelpWindow.CloseIfOpen();
     }
 

@@ -2,6 +2,7 @@ using App.Avalonia.Themes;
 
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -23,6 +24,8 @@ public sealed class HelpWindow : Window
 
     private readonly HelpCatalog _catalog = HelpCatalog.Load(Translator.Instance.Language);
     private readonly ListBox _topics;
+    private readonly TextBox _search = new() { Watermark = Translator.T("help_search"), Margin = new Thickness(0, 0, 0, 6) };
+    private HelpTopic? _shown;
     private readonly StackPanel _page = new() { Spacing = 8, Margin = new Thickness(20) };
 
     private HelpWindow()
@@ -32,7 +35,6 @@ public sealed class HelpWindow : Window
         Height = 680;
         _topics = new ListBox
         {
-            Width = 260,
             ItemsSource = _catalog.Topics.ToList(),
             ItemTemplate = new FuncDataTemplate<HelpTopic>((t, _) => new TextBlock
             {
@@ -40,15 +42,19 @@ public sealed class HelpWindow : Window
                 Margin = new Thickness(t?.IsSectionIntro == true ? 0 : 12, 0, 0, 0)
             })
         };
-        _topics.SelectionChanged += (_, _) => ShowPage(_topics.SelectedItem as HelpTopic);
-        DockPanel.SetDock(_topics, Dock.Left);
-        Content = new DockPanel { Children = { _topics, new ScrollViewer { Content = _page } } };
+        _topics.SelectionChanged += (_, _) => { if (_topics.SelectedItem is HelpTopic t) ShowPage(t); };
+        _search.TextChanging += (_, _) => Filter(_search.Text);
+        DockPanel.SetDock(_search, Dock.Top);
+        var left = new DockPanel { Width = 260, Children = { _search, _topics } };
+        DockPanel.SetDock(left, Dock.Left);
+        Content = new DockPanel { Children = { left, new ScrollViewer { Content = _page } } };
         Closed += (_, _) => _open = null;
     }
 
     public static void ShowTopic(string? topic)
     {
         _open ??= new HelpWindow();
+        _open._search.Text = "";
         _open._topics.SelectedItem = _open._catalog.Find(topic) ?? _open._catalog.Topics.FirstOrDefault();
         _open.Show();
         _open.Activate();
@@ -64,35 +70,81 @@ public sealed class HelpWindow : Window
             ShowTopic(topic());
         }, RoutingStrategies.Tunnel);
 
-    private void ShowPage(HelpTopic? topic)
+    /// <summary>The search's hits, the first one shown; an empty box lists every topic and keeps the page.</summary>
+    private void Filter(string? text)
     {
+        var all = string.IsNullOrWhiteSpace(text);
+        var topics = all ? _catalog.Topics.ToList() : _catalog.Search(text!);
+        var shown = _shown;
+        _topics.ItemsSource = topics;
+        _topics.SelectedItem = all ? shown : topics.FirstOrDefault();
+    }
+
+    private void ShowPage(HelpTopic topic)
+    {
+        _shown = topic;
         _page.Children.Clear();
-        if (topic is null) return;
+        _page.Children.Add(new TextBlock { Text = _catalog.SectionOf(topic)?.Title, Foreground = ThemeBrushes.TextMuted });
         _page.Children.Add(new TextBlock { Text = topic.Title, FontSize = 20, FontWeight = FontWeight.Bold });
         foreach (var block in topic.Blocks)
             _page.Children.Add(block switch
             {
                 HelpHeading h => new TextBlock { Text = h.Text, FontSize = 16, FontWeight = FontWeight.SemiBold },
-                HelpList l => Text(string.Join("\n", l.Items.Select((item, i) => (l.Ordered ? $"{i + 1}. " : "• ") + Plain(item)))),
-                HelpTable t => Text(string.Join("\n", t.Rows.Prepend(t.Header).Select(r => string.Join("  |  ", r.Select(Plain))))),
+                HelpList l => Text(l.Items.Select((item, i) => (l.Ordered ? $"{i + 1}. " : "• ") + item)),
+                HelpTable t => Text(t.Rows.Prepend(t.Header).Select(r => string.Join("  |  ", r))),
                 HelpNote n => new Border
                 {
                     BorderBrush = ThemeBrushes.Get("Callout" + Kind(n.Kind)), BorderThickness = new Thickness(3, 0, 0, 0),
-                    Padding = new Thickness(10, 4), Child = Text(Plain(n.Text))
+                    Padding = new Thickness(10, 4), Child = Text([n.Text])
                 },
                 HelpCode c => new Border
                 {
                     Background = ThemeBrushes.Get("HelpCodeBackground"), Padding = new Thickness(10, 6),
-                    Child = new TextBlock { Text = c.Text, FontFamily = new FontFamily("Consolas,Menlo,monospace") }
+                    Child = new TextBlock { Text = c.Text, FontFamily = Mono }
                 },
-                HelpParagraph p => Text(Plain(p.Text)),
+                HelpParagraph p => Text([p.Text]),
                 _ => new Control()
             });
     }
 
-    private static TextBlock Text(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap };
+    private static readonly FontFamily Mono = new("Consolas,Menlo,monospace");
 
-    private static string Plain(string text) => string.Concat(HelpCatalog.ParseInline(text).Select(r => r.Text));
+    /// <summary>Lines of the manual's inline markup: bold, code and links, a line break between lines.</summary>
+    private static TextBlock Text(IEnumerable<string> lines)
+    {
+        var text = new TextBlock { TextWrapping = TextWrapping.Wrap, Inlines = new InlineCollection() };
+        foreach (var line in lines)
+        {
+            if (text.Inlines!.Count > 0) text.Inlines.Add(new LineBreak());
+            foreach (var run in HelpCatalog.ParseInline(line))
+                text.Inlines.Add(run.Kind switch
+                {
+                    HelpInlineKind.Bold => new Run(run.Text) { FontWeight = FontWeight.Bold },
+                    HelpInlineKind.Code => new Run(run.Text) { FontFamily = Mono, Background = ThemeBrushes.Get("HelpInlineCodeBackground") },
+                    HelpInlineKind.Link => Link(run.Text, run.Target!),
+                    _ => new Run(run.Text)
+                });
+        }
+        return text;
+    }
+
+    /// <summary>A "#id" target shows that topic; any other opens in the default application.</summary>
+    private static InlineUIContainer Link(string text, string target)
+    {
+        var link = new Button
+        {
+            Content = new TextBlock { Text = text, Foreground = ThemeBrushes.TextLink, TextDecorations = TextDecorations.Underline },
+            Background = ThemeBrushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0),
+            Cursor = new Cursor(StandardCursorType.Hand)
+        };
+        link.Click += async (_, _) =>
+        {
+            if (target.StartsWith('#')) { ShowTopic(target[1..]); return; }
+            try { await TopLevel.GetTopLevel(link)!.Launcher.LaunchUriAsync(new Uri(target)); }
+            catch { /* opening a link is best-effort */ }
+        };
+        return new InlineUIContainer(link) { BaselineAlignment = BaselineAlignment.TextBottom };
+    }
 
     private static string Kind(string kind) => kind switch
     {

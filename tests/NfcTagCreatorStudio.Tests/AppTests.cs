@@ -101,11 +101,20 @@ public class AppTests
         window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
         Assert.Equal(order, vm.Workspace.Items);
 
+        vm.MoveUpCommand.Execute(order[1]);
+        var moved = vm.Workspace.Items.ToList();
+        var password = window.GetVisualDescendants().OfType<TextBox>().First(t => t.Classes.Contains("password"));
+        password.Focus();                                                   // keeps its own text undo
+        window.KeyTextInput("56");
+        window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        Assert.Equal(moved, vm.Workspace.Items);
+        Assert.NotEqual("56", password.Text);
+
         for (int i = 0; i < 50 && !(AppSettings.Load().AutosaveDirty && AppSettings.ReadAutosave() == vm.ExportJson()); i++)
             await Task.Delay(100);
         var next = new MainViewModel();
         Assert.True(next.IsDirty);
-        Assert.Equal(order.Select(i => i.TypeId), next.Workspace.Items.Select(i => i.TypeId));
+        Assert.Equal(moved.Select(i => i.TypeId), next.Workspace.Items.Select(i => i.TypeId));
     }
 
     [AvaloniaFact]

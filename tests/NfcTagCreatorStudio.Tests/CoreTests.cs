@@ -14,6 +14,11 @@ using Nfc.Licensing;
 
 namespace NfcTagCreatorStudio.Tests;
 
+// The translator test switches the shared language, so this class runs alone, after the others.
+[CollectionDefinition("Translator", DisableParallelization = true)]
+public sealed class TranslatorCollection;
+
+[Collection("Translator")]
 public sealed class CoreTests
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;

@@ -6,8 +6,10 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Nfc.Core.Help;
@@ -146,6 +148,31 @@ public class AppTests
         dialog.Show();
         Assert.True(dialog.IsVisible);
         dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public void Diagnostics_says_when_the_log_or_the_report_cannot_be_saved()
+    {
+        var window = new DiagnosticsWindow();
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(window, DispatchProxy.Create<IStorageProvider, UnwritableFilePicker>());
+        window.Show();
+        foreach (var key in new[] { "diag_apdu_save", "diag_save_btn" })
+            window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == Translator.T(key)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(2, window.GetLogicalDescendants().OfType<TextBlock>().Count(t => t.Text == Translator.T("file_export_failed", "disk full")));
+    }
+
+    /// <summary>A save picker that hands back a file which cannot be written, as on a full disk.</summary>
+    public class UnwritableFilePicker : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Create<IStorageFile, UnwritableFilePicker>()),
+            "OpenWriteAsync" => Task.FromException<Stream>(new IOException("disk full")),
+            "get_Name" => "full.log",
+            _ => null,
+        };
     }
 
     [AvaloniaFact]

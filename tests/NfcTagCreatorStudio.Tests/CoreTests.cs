@@ -103,6 +103,8 @@ public sealed class CoreTests
     [InlineData("FFD6002B04FFFFFFFF", false, "FFD6002B04FFFFFFFF")]            // factory password stays readable
     [InlineData("FF82000006112233445566", false, "FF82000006************")]
     [InlineData("FFD6000710D3F7D3F7D3F77F078840112233445566", false, "FFD6000710D3F7D3F7D3F77F078840************")]
+    [InlineData("FFD6000710112233445566FF078069FFFFFFFFFFFF", false, "FFD6000710************FF078069FFFFFFFFFFFF")] // custom key A
+    [InlineData("FFC200010E5F4604A086010095051B1234567800", false, "FFC200010E5F4604A086010095051B********00")]      // transceive with Le
     public void Sanitizer_masks_passwords_and_keys(string tx, bool raw, string logged)
         => Assert.Equal(logged, ApduSanitizer.MaskTx(Convert.FromHexString(tx), raw));
 

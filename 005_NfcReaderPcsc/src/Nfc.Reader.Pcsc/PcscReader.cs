@@ -23,7 +23,13 @@ public sealed partial class PcscReader : INfcReader, IDisposable
         _context = ContextFactory.Instance.Establish(SCardScope.System);
         _log = log ?? ApduLog.Shared;
         Name = readerName ?? FindDefaultReaderName(_context)
-            ?? throw new NfcException(Translator.T("err_no_reader"));
+            ?? throw NoReader();
+
+        NfcException NoReader()
+        {
+            _context.Dispose();
+            return new NfcException(Translator.T("err_no_reader"));
+        }
     }
 
     public async Task<ITagChannel> WaitForTagAsync(CancellationToken ct = default)

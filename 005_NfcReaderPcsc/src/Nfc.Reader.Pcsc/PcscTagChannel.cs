@@ -60,8 +60,8 @@ internal sealed class PcscTagChannel : ITagChannel
             if (!SessionStarted)
             {
                 AcsTransparent.ParseResponse(owner.Transmit(AcsTransparent.StartSession));
-                AcsTransparent.ParseResponse(owner.Transmit(AcsTransparent.SetProtocolIso14443ALayer3));
                 SessionStarted = true;
+                AcsTransparent.ParseResponse(owner.Transmit(AcsTransparent.SetProtocolIso14443ALayer3));
             }
 
             return AcsTransparent.ParseResponse(owner.Transmit(AcsTransparent.BuildTransceive(tagCommand)));

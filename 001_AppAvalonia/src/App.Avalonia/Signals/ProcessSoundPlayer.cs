@@ -19,8 +19,7 @@ internal sealed class ProcessSoundPlayer : ISoundPlayer
         _program = program;
         _args = args;
 
-        var dir = Path.Combine(Path.GetTempPath(), "NfcTagCreatorStudio-" + Environment.UserName, "sounds");
-        Directory.CreateDirectory(dir);
+        var dir = Directory.CreateTempSubdirectory("NfcTagCreatorStudio-sounds-").FullName;
         foreach (var kind in Enum.GetValues<SignalKind>())
         {
             var path = Path.Combine(dir, kind.ToString().ToLowerInvariant() + ".wav");

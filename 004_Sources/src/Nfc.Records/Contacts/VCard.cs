@@ -143,7 +143,7 @@ public static class VCardParser
     }
 
     static string Unescape(string s) =>
-        s.Trim().Replace("\\n", "\n").Replace("\\N", "\n").Replace("\\;", ";").Replace("\\,", ",").Replace("\\\\", "\\");
+        s.Trim().Replace("\\\\", "\0").Replace("\\n", "\n").Replace("\\N", "\n").Replace("\\;", ";").Replace("\\,", ",").Replace("\0", "\\");
 }
 
 public static class VCardWriter

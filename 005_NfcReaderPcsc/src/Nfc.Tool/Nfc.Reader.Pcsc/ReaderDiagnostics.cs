@@ -501,8 +501,8 @@ public static class ReaderDiagnostics
             var std = standard switch
             {
                 0x03 => "ISO 14443A, Part 3",
-                0x0B => "FELICA",
-                0x11 => "ISO 15693",
+                0x0B => "ISO 15693",
+                0x11 => "FELICA",
                 _ => $"Standard 0x{standard:X2}",
             };
             var card = cardName switch

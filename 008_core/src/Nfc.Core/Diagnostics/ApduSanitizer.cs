@@ -38,6 +38,12 @@ public static class ApduSanitizer
                 k.SequenceEqual(NdefKeyA));
     }
 
+    /// <summary>A Mifare key as hex, masked unless it is a public key.</summary>
+    private static string MaskKey(ReadOnlySpan<byte> k)
+    {
+        return IsPublicMifareKey(k) ? Convert.ToHexString(k) : "************";
+    }
+
     /// <summary>
     /// Mifare sector-trailer blocks: every 4th block below 128 and
     /// every 16th block from 128 on.
@@ -83,11 +89,11 @@ public static class ApduSanitizer
             return Convert.ToHexString(tx.Slice(0, 5)) + "********";
         }
 
-        // Mifare Classic: Update Binary to a sector-trailer block with key B (<block> 10 <key>).
+        // Mifare Classic: Update Binary to a sector-trailer block (<block> 10 <key A> <access bits> <key B>).
         if (tx.Length == 21 && tx[0] == 0xFF && tx[1] == 0xD6 && tx[2] == 0x00 &&
-            tx[4] == 0x10 && IsMifareTrailerBlock(tx[3]) && !IsPublicMifareKey(tx.Slice(15, 6)))
+            tx[4] == 0x10 && IsMifareTrailerBlock(tx[3]) && !(IsPublicMifareKey(tx.Slice(5, 6)) && IsPublicMifareKey(tx.Slice(15, 6))))
         {
-            return Convert.ToHexString(tx.Slice(0, 15)) + "************";
+            return Convert.ToHexString(tx.Slice(0, 5)) + MaskKey(tx.Slice(5, 6)) + Convert.ToHexString(tx.Slice(11, 4)) + MaskKey(tx.Slice(15, 6));
         }
 
         // PC/SC 2.0 Transmit (FF C2) carrying a Transceive (95 <len> ...):
@@ -97,10 +103,11 @@ public static class ApduSanitizer
             int innerStart = FindTransceiveTagCommandOffset(tx);
             if (innerStart > 0 && innerStart < tx.Length)
             {
-                string inner = MaskRaw(tx[innerStart..]);
+                int innerEnd = innerStart + tx[innerStart - 1];
+                string inner = MaskRaw(tx[innerStart..innerEnd]);
                 if (inner.Contains('*'))
                 {
-                    return Convert.ToHexString(tx.Slice(0, innerStart)) + inner;
+                    return Convert.ToHexString(tx.Slice(0, innerStart)) + inner + Convert.ToHexString(tx[innerEnd..]);
                 }
             }
         }

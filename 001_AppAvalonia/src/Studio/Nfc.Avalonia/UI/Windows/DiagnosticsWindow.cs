@@ -313,11 +313,18 @@ public sealed class DiagnosticsWindow : Window
             FileTypeChoices = new[] { new FilePickerFileType("Log (*.log, *.txt)") { Patterns = new[] { "*.log", "*.txt" } } }
         });
         if (file is null) return;
-        await using var stream = await file.OpenWriteAsync();
-        stream.SetLength(0);
-        await using var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false));
-        await writer.WriteAsync(ApduLog.Shared.FormatAll());
-        _apduStatus.Text = Translator.T("file_saved", file.Name);
+        try
+        {
+            await using var stream = await file.OpenWriteAsync();
+            stream.SetLength(0);
+            await using var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false));
+            await writer.WriteAsync(ApduLog.Shared.FormatAll());
+            _apduStatus.Text = Translator.T("file_saved", file.Name);
+        }
+        catch (Exception ex)
+        {
+            _apduStatus.Text = Translator.T("file_export_failed", ex.Message);
+        }
     }
 
     private async Task RunProbeAsync()
@@ -360,11 +367,18 @@ public sealed class DiagnosticsWindow : Window
             FileTypeChoices = new[] { new FilePickerFileType("Text (*.txt, *.log)") { Patterns = new[] { "*.txt", "*.log" } } }
         });
         if (file is null) return;
-        await using var stream = await file.OpenWriteAsync();
-        stream.SetLength(0);
-        await using var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false));
-        await writer.WriteAsync(_reportBox.Text ?? "");
-        _supportStatus.Text = Translator.T("file_saved", file.Name);
+        try
+        {
+            await using var stream = await file.OpenWriteAsync();
+            stream.SetLength(0);
+            await using var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false));
+            await writer.WriteAsync(_reportBox.Text ?? "");
+            _supportStatus.Text = Translator.T("file_saved", file.Name);
+        }
+        catch (Exception ex)
+        {
+            _supportStatus.Text = Translator.T("file_export_failed", ex.Message);
+        }
     }
 
     private void OpenLogsFolder()

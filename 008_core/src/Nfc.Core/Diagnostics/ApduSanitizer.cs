@@ -91,7 +91,7 @@ public static class ApduSanitizer
 
         // Mifare Classic: Update Binary to a sector-trailer block (<block> 10 <key A> <access bits> <key B>).
         if (tx.Length == 21 && tx[0] == 0xFF && tx[1] == 0xD6 && tx[2] == 0x00 &&
-            tx[4] == 0x10 && IsMifareTrailerBlock(tx[3]) && !(IsPublicMifareKey(tx.Slice(5, 6)) && IsPublicMifareKey(tx.Slice(15, 6))))
+            tx[4] == 0x10 && IsMifareTrailerBlock(tx[3]))
         {
             return Convert.ToHexString(tx.Slice(0, 5)) + MaskKey(tx.Slice(5, 6)) + Convert.ToHexString(tx.Slice(11, 4)) + MaskKey(tx.Slice(15, 6));
         }

@@ -46,7 +46,7 @@ public sealed class AboutDialog : Window
                     Source = new Bitmap(AssetLoader.Open(new Uri("avares://NfcTagCreatorStudio/Assets/logo.png"))),
                     Height = 80, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 8)
                 },
-                new TextBlock { Text = "NFC Tag Creator Studio", FontSize = 22, FontWeight = FontWeight.Bold },
+                new TextBlock { Text = AppInfo.Name, FontSize = 22, FontWeight = FontWeight.Bold },
                 new TextBlock { Text = Translator.T("about_version", AppInfo.Version), Opacity = 0.7 },
                 new TextBlock
                 {
@@ -147,7 +147,7 @@ public sealed class AboutDialog : Window
             {
                 Text = text,
                 Foreground = Themes.ThemeBrushes.TextLink,
-                TextDecorations = global::Avalonia.Media.TextDecorations.Underline
+                TextDecorations = TextDecorations.Underline
             },
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),

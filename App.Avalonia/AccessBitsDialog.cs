@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using App.Avalonia.ViewModels;
+using Nfc.Core.Help;
 using Nfc.Core.Localization;
 using Nfc.Tags;
 
@@ -47,7 +48,7 @@ public sealed class AccessBitsDialog : Window
         for (var g = 0; g < 4; g++)
         {
             if (g == 3)
-                _labels[g] = sector.HasValue ? Translator.T("mfs_trailer", MifareAccess.GroupBlocks(sector.Value, 3).Item1) : Translator.T("mfa_trailer");
+                _labels[g] = sector.HasValue ? Translator.T("mfs_trailer", MifareAccess.GroupBlocks(sector.Value, 3).First) : Translator.T("mfa_trailer");
             else if (sector.HasValue)
             {
                 var (first, last) = MifareAccess.GroupBlocks(sector.Value, g);
@@ -87,7 +88,7 @@ public sealed class AccessBitsDialog : Window
         var close = new Button { Content = Translator.T("mfa_close"), Padding = new Thickness(18, 6), IsDefault = true, IsCancel = true };
         close.Click += (_, _) => Close();
 
-        var panel = new StackPanel
+        Content = new StackPanel
         {
             Margin = new Thickness(20),
             Spacing = 12,
@@ -97,7 +98,7 @@ public sealed class AccessBitsDialog : Window
                 {
                     Children =
                     {
-                        HelpButton.Docked(new HelpButton("inspector-mifare"), Dock.Right),
+                        HelpButton.Docked(new HelpButton(HelpTopics.InspectorMifare), Dock.Right),
                         new StackPanel
                         {
                             Orientation = Orientation.Horizontal,
@@ -117,7 +118,6 @@ public sealed class AccessBitsDialog : Window
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { copy, close } },
             },
         };
-        Content = panel;
         _hex.Text = Format(accessBytes is { Length: 3 or 4 } ? accessBytes : [0xFF, 0x07, 0x80, 0x69]);
         OnHexChanged();
     }

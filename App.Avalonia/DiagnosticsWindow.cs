@@ -12,7 +12,9 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 
 using Nfc.Core.Diagnostics;
+using Nfc.Core.Help;
 using Nfc.Core.Localization;
+using Nfc.Core.Theming;
 
 using Nfc.Reader.Pcsc;
 
@@ -193,7 +195,7 @@ public sealed class DiagnosticsWindow : Window
             }
         };
 
-        var help = new HelpButton("diagnostics")
+        var help = new HelpButton(HelpTopics.Diagnostics)
         {
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top,
@@ -201,7 +203,7 @@ public sealed class DiagnosticsWindow : Window
         };
 
         Content = new Panel { Children = { tabs, help } };
-        HelpWindow.AttachF1(this, () => "diagnostics");
+        HelpWindow.AttachF1(this, () => HelpTopics.Diagnostics);
 
         ReloadApduSnapshot();
         ApduLog.Shared.EntryAdded += OnApduEntryAdded;
@@ -236,7 +238,7 @@ public sealed class DiagnosticsWindow : Window
         {
             if (_pauseCheck.IsChecked == true) return;
             _apduRows.Insert(0, ApduRow.From(entry));
-            while (_apduRows.Count > 2000)
+            while (_apduRows.Count > ApduLog.DefaultMaxEntries)
                 _apduRows.RemoveAt(_apduRows.Count - 1);
             UpdateApduStatus();
         });
@@ -261,14 +263,14 @@ public sealed class DiagnosticsWindow : Window
         string DurationText, string DetailsText, IBrush KindBrush, IBrush SwBrush, IBrush RowBackground)
     {
         private static readonly IBrush Transparent = ThemeBrushes.Transparent;
-        private static readonly IBrush ErrorBg = ThemeBrushes.Get("ApduErrorBackground");
-        private static readonly IBrush ConnectBg = ThemeBrushes.Get("ApduConnectBackground");
-        private static readonly IBrush GreenBrush = ThemeBrushes.Get("ApduData");
-        private static readonly IBrush RedBrush = ThemeBrushes.Get("ApduError");
-        private static readonly IBrush BlueBrush = ThemeBrushes.Get("ApduConnect");
-        private static readonly IBrush PurpleBrush = ThemeBrushes.Get("ApduRaw");
-        private static readonly IBrush OrangeBrush = ThemeBrushes.Get("ApduEscape");
-        private static readonly IBrush GrayBrush = ThemeBrushes.Get("ApduMuted");
+        private static readonly IBrush ErrorBg = ThemeBrushes.Get(ThemeColorKeys.ApduErrorBackground);
+        private static readonly IBrush ConnectBg = ThemeBrushes.Get(ThemeColorKeys.ApduConnectBackground);
+        private static readonly IBrush GreenBrush = ThemeBrushes.Get(ThemeColorKeys.ApduData);
+        private static readonly IBrush RedBrush = ThemeBrushes.Get(ThemeColorKeys.ApduError);
+        private static readonly IBrush BlueBrush = ThemeBrushes.Get(ThemeColorKeys.ApduConnect);
+        private static readonly IBrush PurpleBrush = ThemeBrushes.Get(ThemeColorKeys.ApduRaw);
+        private static readonly IBrush OrangeBrush = ThemeBrushes.Get(ThemeColorKeys.ApduEscape);
+        private static readonly IBrush GrayBrush = ThemeBrushes.Get(ThemeColorKeys.ApduMuted);
 
         public static ApduRow From(ApduLogEntry e)
         {

@@ -11,6 +11,7 @@ using Avalonia.Media;
 
 using Nfc.Core.Help;
 using Nfc.Core.Localization;
+using Nfc.Core.Theming;
 
 namespace App.Avalonia;
 
@@ -99,7 +100,7 @@ public sealed class HelpWindow : Window
                 },
                 HelpCode c => new Border
                 {
-                    Background = ThemeBrushes.Get("HelpCodeBackground"), Padding = new Thickness(10, 6),
+                    Background = ThemeBrushes.Get(ThemeColorKeys.HelpCodeBackground), Padding = new Thickness(10, 6),
                     Child = new TextBlock { Text = c.Text, FontFamily = Mono }
                 },
                 HelpParagraph p => Text([p.Text]),
@@ -120,7 +121,7 @@ public sealed class HelpWindow : Window
                 text.Inlines.Add(run.Kind switch
                 {
                     HelpInlineKind.Bold => new Run(run.Text) { FontWeight = FontWeight.Bold },
-                    HelpInlineKind.Code => new Run(run.Text) { FontFamily = Mono, Background = ThemeBrushes.Get("HelpInlineCodeBackground") },
+                    HelpInlineKind.Code => new Run(run.Text) { FontFamily = Mono, Background = ThemeBrushes.Get(ThemeColorKeys.HelpInlineCodeBackground) },
                     HelpInlineKind.Link => Link(run.Text, run.Target!),
                     _ => new Run(run.Text)
                 });

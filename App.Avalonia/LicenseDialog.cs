@@ -7,6 +7,7 @@ using global::Avalonia.Layout;
 using global::Avalonia.Media;
 using global::Avalonia.Platform.Storage;
 using global::App.Avalonia.Themes;
+using Nfc.Core.Help;
 using Nfc.Core.Localization;
 using Nfc.Licensing;
 
@@ -97,14 +98,14 @@ public sealed class LicenseDialog : Window
             Children = { _save, cancel }
         });
 
-        HelpWindow.AttachF1(this, () => "demo-license");
+        HelpWindow.AttachF1(this, () => HelpTopics.License);
         Content = new StackPanel
         {
             Margin = new Thickness(20),
             Spacing = 10,
             Children =
             {
-                new DockPanel { Children = { HelpButton.Docked(new HelpButton("demo-license"), Dock.Right), new TextBlock { Text = Translator.T("lic_title"), FontSize = 16, FontWeight = FontWeight.SemiBold } } },
+                new DockPanel { Children = { HelpButton.Docked(new HelpButton(HelpTopics.License), Dock.Right), new TextBlock { Text = Translator.T("lic_title"), FontSize = 16, FontWeight = FontWeight.SemiBold } } },
                 _name,
                 new TextBlock { Text = Translator.T("lic_key"), Opacity = 0.8 },
                 _key,

@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.VisualTree;
+using Nfc.Core.Help;
 using Nfc.Core.Localization;
 using Nfc.Core.Records;
 using App.Avalonia.ViewModels;
@@ -27,17 +28,17 @@ public partial class MainWindow : Window
             await new LicenseDialog().ShowDialog<bool>(this);
     }
 
-    private string CurrentViewTag() => Vm.SelectedTabIndex switch
+    private string CurrentHelpTopic() => Vm.SelectedTabIndex switch
     {
-        2 => "inspector",
-        1 => "reading",
-        _ => "writing",
+        2 => HelpTopics.Inspector,
+        1 => HelpTopics.Reading,
+        _ => HelpTopics.Writing,
     };
 
     private void OnRecentFilesCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) =>
         RebuildRecentMenu();
 
-    private void OnRecentFilesChanged(object? sender, EventArgs e) =>
+    private void OnLanguageChanged(object? sender, EventArgs e) =>
         RebuildRecentMenu();
 
     // ── Drag & drop ────────────────────────────────────────────────────────────
@@ -114,8 +115,7 @@ public partial class MainWindow : Window
         for (int i = 0; i < items.Count; i++)
         {
             if (WorkspaceList.ContainerFromIndex(i) is not { } container) continue;
-            var topLeft = container.TranslatePoint(new Point(0, 0), WorkspaceList);
-            if (topLeft is not { } tl) continue;
+            if (container.TranslatePoint(new Point(0, 0), WorkspaceList) is not { } tl) continue;
             double h = container.Bounds.Height;
             if (y < tl.Y + h / 2) { target = i; lineY = tl.Y - ItemGap / 2; break; }
             lineY = tl.Y + h - ItemGap / 2;                 // near the bottom of item i (used

@@ -12,9 +12,9 @@ namespace App.Avalonia;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_2
+    private static class Templates
     {
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static Control BuildFieldRow()
         {
             var groupPanel = new StackPanel
             {
@@ -30,8 +30,8 @@ public partial class MainWindow : Window
 
             var fieldList = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_5(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<FieldModel>((_, _) => (Control)Build_6(serviceProvider))
+                ItemsPanel = new FuncTemplate<Panel?>(() => BuildFieldRowPanel()),
+                ItemTemplate = new FuncDataTemplate<FieldModel>((_, _) => BuildFieldEditor())
             };
             fieldList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
             groupPanel.Children.Add(fieldList);
@@ -39,12 +39,12 @@ public partial class MainWindow : Window
             return groupPanel;
         }
 
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static Panel BuildFieldRowPanel()
         {
             return new UniformGrid { Rows = 1 };
         }
 
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static Control BuildFieldEditor()
         {
             var fieldPanel = new Panel
             {
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             return fieldPanel;
         }
 
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static Panel BuildTagFitPanel()
         {
             return new WrapPanel();
         }

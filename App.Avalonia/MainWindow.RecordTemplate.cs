@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     {
         var root = new Border
         {
-            CornerRadius = new CornerRadius(6, 6, 6, 6),
+            CornerRadius = new CornerRadius(6),
             Margin = new Thickness(0, 0, 0, ItemGap),
         };
         root.Classes.Add("item");
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         var fields = new ItemsControl();
         body.Children.Add(fields);
         fields.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
-        fields.ItemTemplate = new FuncDataTemplate<FieldRow>((_, _) => (Control)XamlClosure_2.Build_4(null!));
+        fields.ItemTemplate = new FuncDataTemplate<FieldRow>((_, _) => Templates.BuildFieldRow());
 
         var error = new TextBlock();
         body.Children.Add(error);

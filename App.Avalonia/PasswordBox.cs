@@ -12,7 +12,7 @@ public static class PasswordBox
     public const char MaskChar = '\u2022';
 
     /// <summary>Create a TextBox configured as a masked password field.</summary>
-    public static TextBox Create(string watermark = null)
+    public static TextBox Create(string? watermark = null)
     {
         var tb = new TextBox
         {

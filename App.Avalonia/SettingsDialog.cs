@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using App.Avalonia.Themes;
+using Nfc.Core.Help;
 using Nfc.Core.Localization;
 using Nfc.Core.Tags;
 using Nfc.Core.Theming;
@@ -153,7 +154,7 @@ public sealed class SettingsDialog : Window
 			logDirLabel.IsEnabled = on;
 			logDirRow.IsEnabled = on;
 		};
-		HelpWindow.AttachF1(this, () => "settings");
+		HelpWindow.AttachF1(this, () => HelpTopics.Settings);
 
 		var ok = new Button { Content = Translator.T("set_save"), Padding = new Thickness(18, 6), IsDefault = true };
 		ok.Classes.Add("accent");
@@ -161,9 +162,9 @@ public sealed class SettingsDialog : Window
 		ok.Click += (_, _) => OnSave();
 		cancel.Click += (_, _) => Close(false);
 
-		var panel = new StackPanel { Margin = new Thickness(20), Spacing = 10, Children = {
+		Content = new StackPanel { Margin = new Thickness(20), Spacing = 10, Children = {
 			new DockPanel { Children = {
-				HelpButton.Docked(new HelpButton("settings"), Dock.Right),
+				HelpButton.Docked(new HelpButton(HelpTopics.Settings), Dock.Right),
 				new TextBlock { Text = Translator.T("set_appearance_title"), FontSize = 16, FontWeight = FontWeight.SemiBold }
 			} },
 			theme,
@@ -189,7 +190,6 @@ public sealed class SettingsDialog : Window
 			new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right,
 				Margin = new Thickness(0,10,0,0), Children = { ok, cancel } }
 		}};
-		Content = panel;
 	}
 
 	/// <summary>Plays the correct, wrong and unavailable signals in turn on the speaker and/or the active reader.</summary>

@@ -14,14 +14,13 @@ namespace App.Avalonia
 
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            var binding = new Binding("Language", BindingMode.Default)
+            return new Binding("Language")
             {
                 Source = Translator.Instance,
                 Mode = BindingMode.OneWay,
                 Converter = KeyConverter.Instance,
                 ConverterParameter = Key,
             };
-            return binding;
         }
 
         private sealed class KeyConverter : IValueConverter

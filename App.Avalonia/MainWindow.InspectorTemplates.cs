@@ -23,7 +23,7 @@ public partial class MainWindow : Window
     }
 
     // Sector access banner: Edit button docked right, three lines of details beside it.
-    private Control BuildSectorAccessBanner(IServiceProvider serviceProvider)
+    private Control BuildSectorAccessBanner()
     {
         var border = new Border { Padding = new Thickness(8, 4, 8, 4) };
         border.Bind(Border.BackgroundProperty, new Binding("Background"));
@@ -37,9 +37,9 @@ public partial class MainWindow : Window
             Margin = new Thickness(8, 0, 0, 0)
         };
         DockPanel.SetDock(editButton, Dock.Right);
-        SetLocalized(editButton, ContentControl.ContentProperty, "ui_insp_sector_edit", serviceProvider);
+        SetLocalized(editButton, ContentControl.ContentProperty, "ui_insp_sector_edit");
         editButton.Click += OnEditAccessBitsClick;
-        SetLocalized(editButton, ToolTip.TipProperty, "ui_insp_sector_edit_tip", serviceProvider);
+        SetLocalized(editButton, ToolTip.TipProperty, "ui_insp_sector_edit_tip");
         dock.Children.Add(editButton);
 
         var details = new StackPanel();
@@ -54,28 +54,28 @@ public partial class MainWindow : Window
         title.Bind(TextBlock.TextProperty, new Binding("Header"));
         details.Children.Add(title);
 
-        var detail = new TextBlock
+        var keys = new TextBlock
         {
             FontFamily = new FontFamily(MonospaceFonts),
             TextWrapping = TextWrapping.Wrap,
             Opacity = 0.85
         };
-        detail.Bind(TextBlock.TextProperty, new Binding("Keys"));
-        details.Children.Add(detail);
+        keys.Bind(TextBlock.TextProperty, new Binding("Keys"));
+        details.Children.Add(keys);
 
-        var hint = new TextBlock
+        var description = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 2, 0, 0)
         };
-        hint.Bind(TextBlock.TextProperty, new Binding("Details"));
-        details.Children.Add(hint);
+        description.Bind(TextBlock.TextProperty, new Binding("Details"));
+        details.Children.Add(description);
 
         return border;
     }
 
-    // One sector row: four columns, the last one wrapping.
-    private static Control BuildSectorRowTemplate()
+    // One memory row: four columns, the last one wrapping.
+    private static Control BuildMemoryRowTemplate()
     {
         var border = new Border { Padding = new Thickness(12, 2, 12, 2) };
         border.Bind(Border.BackgroundProperty, new Binding("Background"));
@@ -83,32 +83,32 @@ public partial class MainWindow : Window
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("110,430,170,*") };
         border.Child = grid;
 
-        var label = new TextBlock();
-        Grid.SetColumn(label, 0);
-        label.Bind(TextBlock.TextProperty, new Binding("Address"));
-        grid.Children.Add(label);
+        var address = new TextBlock();
+        Grid.SetColumn(address, 0);
+        address.Bind(TextBlock.TextProperty, new Binding("Address"));
+        grid.Children.Add(address);
 
-        var value = new TextBlock();
-        Grid.SetColumn(value, 1);
-        value.Bind(TextBlock.TextProperty, new Binding("Hex"));
-        grid.Children.Add(value);
+        var hex = new TextBlock();
+        Grid.SetColumn(hex, 1);
+        hex.Bind(TextBlock.TextProperty, new Binding("Hex"));
+        grid.Children.Add(hex);
 
-        var access = new TextBlock();
-        Grid.SetColumn(access, 2);
-        access.Bind(TextBlock.TextProperty, new Binding("Ascii"));
-        grid.Children.Add(access);
+        var ascii = new TextBlock();
+        Grid.SetColumn(ascii, 2);
+        ascii.Bind(TextBlock.TextProperty, new Binding("Ascii"));
+        grid.Children.Add(ascii);
 
-        var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        Grid.SetColumn(description, 3);
-        description.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
-        grid.Children.Add(description);
+        var kind = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        Grid.SetColumn(kind, 3);
+        kind.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
+        grid.Children.Add(kind);
 
         return border;
     }
 
-    private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
+    private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key)
     {
-        object value = new TExtension(key).ProvideValue(serviceProvider);
+        object value = new TExtension(key).ProvideValue(null!);
         if (value is IBinding binding)
             target.Bind(property, binding);
         else

@@ -29,7 +29,7 @@ public sealed class CustomDataItem : RecordItem
     }
 
     public override NdefRecord Build()
-        => NdefRecord.Mime(Get("mime").Trim(), System.Text.Encoding.UTF8.GetBytes(Get("content")));
+        => NdefRecord.Mime(Get("mime").Trim(), Encoding.UTF8.GetBytes(Get("content")));
 
     public override string PreviewText => Validate().Count == 0 ? Get("content") : "";
 

@@ -31,7 +31,7 @@ public sealed class LocationItem : CoordinatesItem
             ? $"geo:{Lat},{Lon}?q={Lat},{Lon}({Rules.Esc(Get("label"))})"
             : $"geo:{Lat},{Lon}";
 
-    public static new LocationItem? Parse(NdefRecord record)
+    public static LocationItem? Parse(NdefRecord record)
     {
         if (!record.TryGetUri(out var uri))
             return null;

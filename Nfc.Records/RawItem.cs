@@ -145,5 +145,5 @@ public sealed class RawItem : RecordItem
     }
 
     /// <summary>Raw is the catch-all parser — it never returns null on its own.</summary>
-    public new static RawItem? Parse(NdefRecord record) => FromRecord(record);
+    public static RawItem? Parse(NdefRecord record) => FromRecord(record);
 }

@@ -45,7 +45,7 @@ public sealed partial class TextItem : RecordItem
     public override NdefRecord Build() => NdefRecord.Text(Text, Language.Trim());
     public override string PreviewText => Text;
 
-    public static new TextItem? Parse(NdefRecord record)
+    public static TextItem? Parse(NdefRecord record)
     {
         if (!record.TryGetText(out var text, out var language))
             return null;

@@ -81,10 +81,8 @@ public sealed class ApduLog
     /// <summary>Returns all entries as a multi-line string.</summary>
     public string FormatAll()
     {
-        IReadOnlyList<ApduLogEntry> items = Snapshot();
-
         StringBuilder sb = new();
-        foreach (ApduLogEntry e in items)
+        foreach (ApduLogEntry e in Snapshot())
         {
             sb.AppendLine(e.FormatLine());
         }

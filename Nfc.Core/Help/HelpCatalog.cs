@@ -31,15 +31,15 @@ public sealed partial class HelpCatalog
         foreach (var name in names)
         {
             var primary = files.TryGetValue(name, out var md) ? ParseSection(name, md) : null;
-            var americanized = fallback != null && fallback.TryGetValue(name, out var en) ? ParseSection(name, en) : null;
-            var section = primary ?? americanized!;
+            var fallbackSection = fallback != null && fallback.TryGetValue(name, out var en) ? ParseSection(name, en) : null;
+            var section = primary ?? fallbackSection!;
 
-            if (primary != null && americanized != null)
+            if (primary != null && fallbackSection != null)
                 // translated prose first, then whatever was left untranslated
                 section = primary with
                 {
                     Topics = [.. primary.Topics,
-                              .. americanized.Topics.Where(b => primary.Topics.All(p =>
+                              .. fallbackSection.Topics.Where(b => primary.Topics.All(p =>
                                      !p.Id.Equals(b.Id, StringComparison.OrdinalIgnoreCase)))]
                 };
             sections.Add(section);

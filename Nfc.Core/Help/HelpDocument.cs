@@ -27,8 +27,8 @@ public sealed record HelpList(bool Ordered, IReadOnlyList<string> Items) : HelpB
 /// <param name="Rows">The body rows.</param>
 public sealed record HelpTable(IReadOnlyList<string> Header, IReadOnlyList<IReadOnlyList<string>> Rows) : HelpBlock;
 
-/// <summary>A note callout (Hinweis/Warnung).</summary>
-/// <param name="Kind">The call-out kind, e.g. "Hinweis" or "Warnung".</param>
+/// <summary>A note callout (a quote that starts with a marker line such as "> [!TIP]").</summary>
+/// <param name="Kind">The call-out kind from the marker, e.g. "TIP", "NOTE" or "WARNING"; empty for a plain quote.</param>
 /// <param name="Text">The note text.</param>
 public sealed record HelpNote(string Kind, string Text) : HelpBlock;
 

@@ -4,5 +4,3 @@ public interface IMirrorItem
 {
     Nfc.Core.Tags.MirrorMode Mirror { get; }
 }
-
-public enum PhoneSupport { Full, Partial, None }

@@ -72,7 +72,7 @@ public sealed class Workspace : ObservableObject
         if (type == null) return null;
 
         var copy = type.Create();
-        copy.SetValues(new Dictionary<string, string>(item.GetValues()));
+        copy.SetValues(item.GetValues());
         Items.Insert(i + 1, copy);
         return copy;
     }
@@ -471,24 +471,24 @@ internal sealed class FieldEdit : IWorkspaceEdit
     public FieldEdit(WorkspaceHistory history, FieldModel target, string oldValue, string newValue, long timestamp)
     {
         _history = history;
-        Target = target;
+        _target = target;
         _oldValue = oldValue;
         _newValue = newValue;
         _lastTimestamp = timestamp;
     }
 
     private readonly WorkspaceHistory _history;
-    private readonly FieldModel Target;
+    private readonly FieldModel _target;
     private readonly string _oldValue;
     private string _newValue;
     private long _lastTimestamp;
 
-    public void Undo() => Target.Value = _oldValue;
-    public void Redo() => Target.Value = _newValue;
+    public void Undo() => _target.Value = _oldValue;
+    public void Redo() => _target.Value = _newValue;
 
     public bool TryMerge(IWorkspaceEdit next)
     {
-        if (next is not FieldEdit e || !ReferenceEquals(e.Target, Target) || !_history.IsWithinMergeWindow(_lastTimestamp, e._lastTimestamp)) return false;
+        if (next is not FieldEdit e || !ReferenceEquals(e._target, _target) || !_history.IsWithinMergeWindow(_lastTimestamp, e._lastTimestamp)) return false;
 
         _newValue = e._newValue;
         _lastTimestamp = e._lastTimestamp;

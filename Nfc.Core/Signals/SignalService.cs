@@ -23,7 +23,7 @@ public sealed class SignalService
 
     private readonly Func<SignalSettings> _settings;
     private readonly ISoundPlayer _sound;
-    private readonly Func<Nfc.Core.Reader.ISignalingReader?> _reader;
+    private readonly Func<ISignalingReader?> _reader;
     private readonly Action<Action> _background;
     private readonly TimeProvider _time;
     private readonly Lock _lock = new();
@@ -32,7 +32,7 @@ public sealed class SignalService
 
     /// <param name="background">Runs the reader signal asynchronously; the default launches a task.</param>
     public SignalService(Func<SignalSettings> settings, ISoundPlayer sound,
-        Func<Nfc.Core.Reader.ISignalingReader?> reader, Action<Action>? background = null,
+        Func<ISignalingReader?> reader, Action<Action>? background = null,
         TimeProvider? time = null)
     {
         _settings = settings;

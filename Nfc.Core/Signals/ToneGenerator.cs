@@ -17,7 +17,7 @@ public static class ToneGenerator
     public const int SampleRate = 22050;
 
     const int FadeMs = 5;
-    const double Amplitude = 11468.449999999999; // 32767 * 0.35
+    const double Amplitude = short.MaxValue * 0.35;
 
     /// <summary>The tone sequence an earcon is made of. Empty for a kind with no signal.</summary>
     public static IReadOnlyList<Tone> Pattern(SignalKind kind) => kind switch

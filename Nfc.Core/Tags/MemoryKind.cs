@@ -2,7 +2,7 @@ namespace Nfc.Core.Tags;
 
 /// <summary>
 /// Structural role of a block/page within an NFC tag's memory map.
-/// Used by the UI to colour the store grid (the Proxmark/TagExplorer pattern).
+/// Used by the UI to colour the memory grid (the Proxmark/TagExplorer pattern).
 /// </summary>
 public enum MemoryKind
 {

@@ -15,7 +15,7 @@ public sealed class AppItem : RecordItem
 
     public AppItem() : base(TypeId, "t_app", new[]
     {
-        FieldRow.Of(new FieldModel("package", "f_package", "ph_package", false, ""))
+        FieldRow.Of(new FieldModel("package", "f_package", "ph_package"))
     }) { }
 
     public override IReadOnlyList<string> Validate() =>

@@ -14,25 +14,25 @@ public sealed class ContactItem : RecordItem
     static IReadOnlyList<FieldRow> CreateRows() => new[]
     {
         FieldRow.Of(
-            new FieldModel("firstName", "f_first_name", "", false, ""),
-            new FieldModel("lastName", "f_last_name", "", false, "")),
+            new FieldModel("firstName", "f_first_name"),
+            new FieldModel("lastName", "f_last_name")),
         FieldRow.Of(
-            new FieldModel("organization", "f_organization", "", false, ""),
-            new FieldModel("title", "f_title", "", false, "")),
-        FieldRow.Of("f_phones", new FieldModel("phoneMobile", "f_phone_mobile", "", false, "")),
+            new FieldModel("organization", "f_organization"),
+            new FieldModel("title", "f_title")),
+        FieldRow.Of("f_phones", new FieldModel("phoneMobile", "f_phone_mobile")),
         FieldRow.Of(
-            new FieldModel("phoneWork", "f_phone_work", "", false, ""),
-            new FieldModel("phoneHome", "f_phone_home", "", false, "")),
+            new FieldModel("phoneWork", "f_phone_work"),
+            new FieldModel("phoneHome", "f_phone_home")),
         FieldRow.Of("f_email_web",
-            new FieldModel("emailWork", "f_email_work", "", false, ""),
-            new FieldModel("emailHome", "f_email_home", "", false, "")),
-        FieldRow.Of(new FieldModel("website", "f_website", "", false, "")),
-        FieldRow.Of("f_address", new FieldModel("street", "f_street", "", false, "")),
+            new FieldModel("emailWork", "f_email_work"),
+            new FieldModel("emailHome", "f_email_home")),
+        FieldRow.Of(new FieldModel("website", "f_website")),
+        FieldRow.Of("f_address", new FieldModel("street", "f_street")),
         FieldRow.Of(
-            new FieldModel("postalCode", "f_postal_code", "", false, ""),
-            new FieldModel("city", "f_city", "", false, ""),
-            new FieldModel("country", "f_country", "", false, "")),
-        FieldRow.Of("f_note", new FieldModel("note", "f_note", "", true, ""))
+            new FieldModel("postalCode", "f_postal_code"),
+            new FieldModel("city", "f_city"),
+            new FieldModel("country", "f_country")),
+        FieldRow.Of("f_note", new FieldModel("note", "f_note", "", true))
     };
 
     static readonly ContactRecordModule Module = new();
@@ -71,8 +71,8 @@ public sealed class ContactItem : RecordItem
 
     public void LoadModel(ContactModel m)
     {
-        string Phone(PhoneKind k) => System.Linq.Enumerable.FirstOrDefault(m.Phones, p => p.Kind == k)?.Number ?? "";
-        string Email(EmailKind k) => System.Linq.Enumerable.FirstOrDefault(m.Emails, e => e.Kind == k)?.Address ?? "";
+        string Phone(PhoneKind k) => m.Phones.FirstOrDefault(p => p.Kind == k)?.Number ?? "";
+        string Email(EmailKind k) => m.Emails.FirstOrDefault(e => e.Kind == k)?.Address ?? "";
         SetValues(new Dictionary<string, string>
         {
             ["firstName"] = m.FirstName, ["lastName"] = m.LastName,

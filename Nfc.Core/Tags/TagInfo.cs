@@ -12,13 +12,10 @@ public sealed record TagInfo(
    ChipInfo? Chip = null,
    /// <summary>
    /// Whether the tag carries an NDEF container.
-   /// Default true so callers that don't supply the field keep their
-   /// previous behaviour.
    /// </summary>
    bool IsNdefFormatted = true,
    /// <summary>
    /// Whether the tag is read-protected and requires a password to read.
-   /// Default false so callers that don't supply the field keep their previous behaviour.
    /// </summary>
    bool IsReadProtected = false,
    /// <summary>

@@ -11,7 +11,7 @@ public sealed record TagResult(DateTime Time, int Index, string? Uid, TagResultK
 /// <summary>Represents the state of a batch. Available from the <c>onProgress</c> callback</summary>
 public sealed record BatchProgress(BatchState State, int? Target, int Succeeded, int Failed, int Skipped) {
 	/// <summary>Gets the number of tags remaining to process</summary>
-	public int? Remaining => Target == null ? null : Math.Max(0, Target.GetValueOrDefault() - Succeeded);
+	public int? Remaining => Target == null ? null : Math.Max(0, Target.Value - Succeeded);
 }
 
 /// <summary>The outcome of one tag</summary>

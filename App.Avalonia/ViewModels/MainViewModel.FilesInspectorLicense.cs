@@ -146,7 +146,7 @@ public partial class MainViewModel : ObservableObject
     private void SetRecent(IEnumerable<string> files)
     {
         RecentFiles.Clear();
-        foreach (var f in files.Take(10)) RecentFiles.Add(f);
+        foreach (var f in files.Take(Nfc.Core.Config.RecentFiles.Max)) RecentFiles.Add(f);
     }
 
     /// <summary>Připnutí souboru na začátek seznamu (stejnou cestu nahradí).</summary>
@@ -189,7 +189,7 @@ public partial class MainViewModel : ObservableObject
         }
         // Při zavření zrušených změn se ukládá původní obsah souboru.
         var discard = discardChanges && IsDirty;
-        AppSettings.WriteAutosave(discard ? (_savedJson.Length > 0 ? _savedJson : "") : ExportJson());
+        AppSettings.WriteAutosave(discard ? _savedJson : ExportJson());
         var file = CurrentFile;
         var dirty = !discard && IsDirty;
         AppSettings.Update(s => { s.AutosaveFile = file; s.AutosaveDirty = dirty; });
@@ -235,7 +235,7 @@ public partial class MainViewModel : ObservableObject
     {
         var contacts = VCardParser.ParseAll(text);
         if (contacts.Count == 0) { StateText = Translator.T("vcf_none", fileName); return; }
-        Workspace.AddRange(contacts.Select(m => { var c = new ContactItem(); c.LoadModel(m); return (RecordItem)c; }));
+        Workspace.AddRange(contacts.Select(m => { var c = new ContactItem(); c.LoadModel(m); return c; }));
         StateText = Translator.T("vcf_imported", contacts.Count, fileName);
     }
 
@@ -254,14 +254,13 @@ public partial class MainViewModel : ObservableObject
         StateText = Translator.T("st_place");
         MemoryProgress = 0;
         // Slovník se vezme hned v UI vláknu — během čtení ho mohl uživatel změnit nebo vypnout.
-        var cts = _cts;
         var dictionary = ActiveKeyDictionary;
         try
         {
             using var reader = new PcscReader(SelectedReader);
             var progress = new Progress<double>(p =>
                 Dispatcher.UIThread.Post(() => { if (!_userStopped) MemoryProgress = p * 100; }));
-            var ct = cts!.Token;
+            var ct = _cts.Token;
             var (image, info) = await Task.Run(() => TagReader.ReadProtectedAsync(reader, progress, ct, dictionary));
             ShowImage(image, info, null);
             StateText = Translator.T("insp_read_done", image.UnitCount, image.Readable.Count(r => !r));
@@ -349,7 +348,6 @@ public partial class MainViewModel : ObservableObject
         if (_image is not { } im) return "";
         var info = _imageTagInfo;
         var sb = new StringBuilder();
-        var endl = Environment.NewLine;
 
         sb.AppendLine(Translator.T("insp_type", im.TagType));
         // Čip může být rozpoznaný přesněji než obecný typ štítku.
@@ -393,7 +391,7 @@ public partial class MainViewModel : ObservableObject
         if (MifareKeysSummary(im) is { } mifareKeys) sb.AppendLine(mifareKeys);
         if (_imageSource is not null) sb.AppendLine(Translator.T("insp_source_file", _imageSource));
 
-        sb.Append(endl).AppendLine(Translator.T("insp_ndef_title"));
+        sb.Append(Environment.NewLine).AppendLine(Translator.T("insp_ndef_title"));
         // Zaheslovanou a nepřečtenou paměť nemá smysl parsovat jako NDEF.
         string content;
         if (info is { IsReadProtected: true } && !im.UserDataComplete)

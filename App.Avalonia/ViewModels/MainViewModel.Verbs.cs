@@ -3,13 +3,11 @@ using Nfc.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Nfc.Batch;
-using Nfc.Core;
 using Nfc.Core.Config;
 using Nfc.Core.Tags;
 using Nfc.Core.Records;
 using static Nfc.Core.Localization.Translator;
 using Nfc.Core.Reader;
-using Nfc.Core.Tags;
 using Nfc.Tags;
 using Nfc.Core.Licensing;
 using Nfc.Core.Signals;
@@ -33,9 +31,8 @@ public partial class MainViewModel : ObservableObject
             ProtectionKind.ReadPasswordAndPermanent => "read-password-permanent",
             _ => "none"
         };
-        bool protCounter = EnableCounter && ProtectCounterWithPassword;
         return WorkspaceConfigSerializer.Serialize(Workspace.ToConfig(series: new SeriesConfig(IsSeries, (int)Count, Unlimited, WipeBeforeWrite,
-            Protection: mode, EnableCounter: EnableCounter, ProtectCounterWithPassword: protCounter,
+            Protection: mode, EnableCounter: EnableCounter, ProtectCounterWithPassword: EnableCounter && ProtectCounterWithPassword,
             FirstProtectedPage: AuthPage == 4 ? null : (int)AuthPage, AuthLimit: AuthLimit == 0 ? null : (int)AuthLimit,
             Pack: string.IsNullOrEmpty(Pack) ? null : Pack, LockConfiguration: LockConfiguration && !ProtectPermanentLock)));
     }
@@ -164,7 +161,7 @@ public partial class MainViewModel : ObservableObject
     {
         get
         {
-            var mode = SelectedProtectionKind switch
+            var info = SelectedProtectionKind switch
             {
                 ProtectionKind.Password => T("prot_info_pw"),
                 ProtectionKind.ReadWritePassword => T("prot_info_rwpw"),
@@ -172,7 +169,6 @@ public partial class MainViewModel : ObservableObject
                 ProtectionKind.ReadPasswordAndPermanent => T("prot_info_rwperm"),
                 _ => T("prot_info_none"),
             };
-            var info = mode;
             if (EnableCounter)
                 info += " " + T(ProtectCounterWithPassword ? "prot_info_cnt_pw" : "prot_info_cnt");
             if (LockConfiguration && !ProtectPermanentLock) info += " " + T("prot_info_cfglock");
@@ -275,9 +271,9 @@ public partial class MainViewModel : ObservableObject
         return go;
     }
 
-    bool CanClear() => !IsBusy;
+    bool CanRunOnTags() => !IsBusy;
 
-    [RelayCommand(CanExecute = nameof(CanClear))]
+    [RelayCommand(CanExecute = nameof(CanRunOnTags))]
     async Task ClearTagsAsync()
     {
         if (!TryGetBatchPassword(false, out var pw, out _)) return;
@@ -289,7 +285,7 @@ public partial class MainViewModel : ObservableObject
         await RunBatchAsync(BatchOperation.Wipe, pw);
     }
 
-    [RelayCommand(CanExecute = nameof(CanClear))]
+    [RelayCommand(CanExecute = nameof(CanRunOnTags))]
     async Task ProtectTagsAsync()
     {
         if (!await EnsureDemoAllowsAsync(null, true)) return;
@@ -308,14 +304,14 @@ public partial class MainViewModel : ObservableObject
         await RunBatchAsync(BatchOperation.Protect, pw, readPw);
     }
 
-    [RelayCommand(CanExecute = nameof(CanClear))]
+    [RelayCommand(CanExecute = nameof(CanRunOnTags))]
     async Task RemovePasswordAsync()
     {
         if (!TryGetBatchPassword(true, out var pw, out _)) return;
         await RunBatchAsync(BatchOperation.RemovePassword, pw);
     }
 
-    [RelayCommand(CanExecute = nameof(CanClear))]
+    [RelayCommand(CanExecute = nameof(CanRunOnTags))]
     async Task DisableCounterAsync()
     {
         if (!await EnsureLicenseAllowsAsync(true)) return;
@@ -507,32 +503,32 @@ public partial class MainViewModel : ObservableObject
                 IdentifyQuietly(tag);
                 var info = tag.Info;
                 return new ReadResult(BuildReadInfoHeader(info), T("rd_read_protected_content"), new List<RecordItem>(), new(), info.UidHex, info.Type,
-                    DescribeProtectionState(info), T("rd_read_protected_status"), Nfc.Core.Signals.SignalKind.Warning);
+                    DescribeProtectionState(info), T("rd_read_protected_status"), SignalKind.Warning);
             }
             if (!TagPassword.TryParse(ReadTabPassword, out var authPw, out var reason))
             {
                 IdentifyQuietly(tag);
                 var info = tag.Info;
                 return new ReadResult(BuildReadInfoHeader(info), reason, new List<RecordItem>(), new(), info.UidHex, info.Type,
-                    DescribeProtectionState(info), reason, Nfc.Core.Signals.SignalKind.Error);
+                    DescribeProtectionState(info), reason, SignalKind.Error);
             }
             try { tag.Authenticate(authPw); authenticated = true; }
             catch (TagAuthenticationException)
             {
                 var info = tag.Info;
                 return new ReadResult(BuildReadInfoHeader(info), T("rd_read_wrong_pw_content"), new List<RecordItem>(), new(), info.UidHex, info.Type,
-                    T("err_pw_wrong"), T("vm_error", T("err_pw_wrong")), Nfc.Core.Signals.SignalKind.Error);
+                    T("err_pw_wrong"), T("vm_error", T("err_pw_wrong")), SignalKind.Error);
             }
         }
         var ndef = tag.ReadNdef();
         IdentifyQuietly(tag);
         if (!authenticated && tag.Info.Chip is { CounterEnabled: true, CounterPasswordProtected: true } chip
             && chip.Counter is null && !string.IsNullOrEmpty(ReadTabPassword)
-            && TagPassword.TryParse(ReadTabPassword, out var filamentReadPw, out _))
+            && TagPassword.TryParse(ReadTabPassword, out var counterPw, out _))
         {
-            try { tag.Authenticate(filamentReadPw); IdentifyQuietly(tag); } catch (NfcException) { }
+            try { tag.Authenticate(counterPw); IdentifyQuietly(tag); } catch (NfcException) { }
         }
-        var info2 = tag.Info;
+        var tagInfo = tag.Info;
         var items = new List<RecordItem>();
         int unknown = 0;
         if (ndef is not null)
@@ -541,15 +537,15 @@ public partial class MainViewModel : ObservableObject
                 var item = Workspace.Registry.TryParse(rc);
                 if (item is not null) items.Add(item); else unknown++;
             }
-        var summary = Describe(ndef) + (unknown > 0 ? Environment.NewLine + Environment.NewLine + T("rd_unknown", (object)unknown) : "");
+        var summary = Describe(ndef) + (unknown > 0 ? Environment.NewLine + Environment.NewLine + T("rd_unknown", unknown) : "");
         var statusVm = authenticated ? T("rd_done_with_pw") : T("rd_done");
-        return new ReadResult(BuildReadInfoHeader(info2), summary, items, ndef?.Records.ToList() ?? new(), info2.UidHex, info2.Type,
-            Summarize(ndef), statusVm, Nfc.Core.Signals.SignalKind.Success);
+        return new ReadResult(BuildReadInfoHeader(tagInfo), summary, items, ndef?.Records.ToList() ?? new(), tagInfo.UidHex, tagInfo.Type,
+            Summarize(ndef), statusVm, SignalKind.Success);
     }
 
-    static void IdentifyQuietly(Nfc.Core.Tags.INfcTag tag)
+    static void IdentifyQuietly(INfcTag tag)
     {
-        if (tag is Nfc.Core.Tags.IIdentifiableTag identifiable)
+        if (tag is IIdentifiableTag identifiable)
             try { identifiable.Identify(); } catch (NfcException) { }
     }
 
@@ -558,15 +554,15 @@ public partial class MainViewModel : ObservableObject
     /// status and support·enabled·count·password for the access counter) only exist when
     /// the user has unlocked advanced-protections functionality — basic free-tier users
     /// see the base info plus a hint that the unlocks exist.</summary>
-    string BuildReadInfoHeader(Nfc.Core.Tags.TagInfo i)
+    string BuildReadInfoHeader(TagInfo i)
     {
         var info = T("rd_info", i.Type, i.UidHex, i.CapacityBytes, DescribeProtectionState(i))
-            + Environment.NewLine + T("insp_features", Features(i.Chip?.Features ?? Nfc.Core.Tags.TagFeatures.None));
-        // Advanced locked path = a detected, non-NotAttempted signature status (anything but
+            + Environment.NewLine + T("insp_features", Features(i.Chip?.Features ?? TagFeatures.None));
+        // Advanced locked path = a detected, non-NotSupported signature status (anything but
         // the opt-out default), or an access-counter with any counter info at all. Either
         // trigger appends a single hint line; an all-default tag gets no hint, just the base
         // info block.
-        bool hasSig = i.Chip is not null && i.Chip.SignatureStatus != Nfc.Core.Tags.SignatureStatus.NotSupported;
+        bool hasSig = i.Chip is not null && i.Chip.SignatureStatus != SignatureStatus.NotSupported;
         string cntStatus = FormatCounterStatus(i.Chip);
         if (!AdvancedFeaturesAvailable)
         {
@@ -578,7 +574,7 @@ public partial class MainViewModel : ObservableObject
         return info;
     }
 
-    void AuthenticateForRead(Nfc.Core.Tags.INfcTag tag)
+    void AuthenticateForRead(INfcTag tag)
     {
         foreach (var candidate in new[] { ReadTabPassword, ReadPassword, Password })
         {
@@ -591,7 +587,7 @@ public partial class MainViewModel : ObservableObject
         throw new TagPasswordRequiredException();
     }
 
-    internal static string DescribeProtectionState(Nfc.Core.Tags.TagInfo i)
+    internal static string DescribeProtectionState(TagInfo i)
         => (i is { IsWriteProtected: true, IsReadProtected: true } ? T("rd_rw_locked")
            : i.IsWriteProtected ? T("rd_locked")
            : i.IsReadProtected ? T("rd_rwpw")

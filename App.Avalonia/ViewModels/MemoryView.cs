@@ -26,7 +26,7 @@ public sealed record MemoryRow(string Address, string Hex, string Ascii, string 
         [MemoryKind.Data] = ThemeBrushes.Transparent,
     };
 
-    /// <summary>0.6.2: unreadable blocks (not authenticated) are marked clearly.</summary>
+    /// <summary>Unreadable blocks (not authenticated) are marked clearly.</summary>
     private static readonly IBrush Unreadable = ThemeBrushes.Get("MemUnreadable");
 
     public static MemoryRow From(TagMemoryImage img, int i)
@@ -61,7 +61,7 @@ public sealed record MemoryRow(string Address, string Hex, string Ascii, string 
         return new MemoryRow(addr, hex, ascii, kind, ok ? Brushes[img.Kinds[i]] : Unreadable);
     }
 
-    /// Mifare sector number from the memory index (0.6.2 key/access modal).
+    /// Mifare sector number from the memory index .
     private static int Sector(int block)
         => block < 128
             ? block / 4
@@ -76,7 +76,7 @@ public sealed record ReadHistoryEntry(DateTime Time, string Uid, string Type, bo
         => $"{Time:HH:mm:ss}  {Uid}  {Type}  {(Ok ? "✓" : "✗")}  {Summary}";
 }
 
-/// <summary>0.6.2: Mifare sector view — sector, block range, keys, AccessBits.</summary>
+/// <summary>Mifare sector view — sector, block range, keys, AccessBits.</summary>
 public sealed record MifareSectorRow(int Sector, string Header, string Keys, string Details,
     byte[] AccessBytes, IBrush Background)
 {
@@ -91,20 +91,20 @@ public sealed record MifareSectorRow(int Sector, string Header, string Keys, str
         int first = Nfc.Tags.MifareClassic.FirstBlock(sector);
         int trailer = Nfc.Tags.MifareClassic.TrailerBlock(sector);
         var keys = img.SectorKeys?.FirstOrDefault(k => k.Sector == sector);
-        string kk = Translator.T("mfs_keys",
+        string keysText = Translator.T("mfs_keys",
             keys?.KeyA is { } ka ? Convert.ToHexString(ka) : Translator.T("mfs_key_unknown"),
             keys?.KeyB is { } kb ? Convert.ToHexString(kb) : Translator.T("mfs_key_unknown"));
 
         if (!img.Readable[trailer])
             return new MifareSectorRow(sector,
-                Translator.T("mfs_header", sector, first, trailer, "?? ?? ?? ??"), kk,
+                Translator.T("mfs_header", sector, first, trailer, "?? ?? ?? ??"), keysText,
                 Translator.T("mfs_unreadable"), null, Warning);
 
         var a = Nfc.Tags.MifareAccess.FromTrailer(sector, img.Unit(trailer));
         string bits = string.Join(' ', a.Bytes.Select(x => x.ToString("X2")));
         var bg = !a.Valid ? Error : a.Trailer.Frozen ? Warning : Normal;
         return new MifareSectorRow(sector,
-            Translator.T("mfs_header", sector, first, trailer, bits), kk,
+            Translator.T("mfs_header", sector, first, trailer, bits), keysText,
             MainViewModel.DescribeSector(a), a.Bytes, bg);
     }
 }

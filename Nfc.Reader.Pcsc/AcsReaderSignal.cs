@@ -43,7 +43,7 @@ public sealed class AcsReaderSignal : ISignalingReader
 
     public void Send(SignalKind kind)
     {
-        var command = AcsSignals.Plan(kind);
+        var command = AcsSignals.CommandFor(kind);
         if (command is null)
         {
             return;

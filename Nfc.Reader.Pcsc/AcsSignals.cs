@@ -13,7 +13,7 @@ public static class AcsSignals
         [0xE0, 0x00, 0x00, 0x28, 0x03, on10Ms, off10Ms, repeat];
 
     /// <summary>The escape command for a signal, or null when the signal is silent.</summary>
-    public static byte[]? Plan(SignalKind kind) => kind switch
+    public static byte[]? CommandFor(SignalKind kind) => kind switch
     {
         SignalKind.None => null,
         SignalKind.Success => Buzzer(8, 8, 2),

@@ -25,7 +25,7 @@ public static class ReaderDiagnostics
     };
 
     public static nint GetFeatureRequestControlCode
-        => OperatingSystem.IsWindows() ? unchecked((nint)0x00313520) : unchecked((nint)0x42000D48);
+        => OperatingSystem.IsWindows() ? 0x00313520 : 0x42000D48;
 
     private static readonly (string Label, byte[] Apdu)[] EscapeProbes =
     {
@@ -527,12 +527,12 @@ public static class ReaderDiagnostics
         if (resp.Length >= 6 && resp[0] == 0xE1 && resp[4] > 0 && 5 + resp[4] <= resp.Length)
         {
             var data = resp.Slice(5, resp[4]);
-            if (IsMostlyPrintable(data))
+            if (IsPrintableAscii(data))
             {
                 return $" (\"{ToPrintableAscii(data)}\")";
             }
         }
-        else if (IsMostlyPrintable(resp))
+        else if (IsPrintableAscii(resp))
         {
             return $" (\"{ToPrintableAscii(resp)}\")";
         }
@@ -548,7 +548,7 @@ public static class ReaderDiagnostics
         }
 
         var payload = rx[..^2];
-        if (payload.Length < 3 || !IsMostlyPrintable(payload))
+        if (payload.Length < 3 || !IsPrintableAscii(payload))
         {
             return "";
         }
@@ -565,7 +565,7 @@ public static class ReaderDiagnostics
         }
 
         var hex = Convert.ToHexString(bytes);
-        if (trimmed.Length > 0 && IsMostlyPrintable(trimmed))
+        if (trimmed.Length > 0 && IsPrintableAscii(trimmed))
         {
             return $"{hex} (\"{ToPrintableAscii(trimmed)}\")";
         }
@@ -613,7 +613,7 @@ public static class ReaderDiagnostics
         return true;
     }
 
-    private static bool IsMostlyPrintable(ReadOnlySpan<byte> span)
+    private static bool IsPrintableAscii(ReadOnlySpan<byte> span)
     {
         if (span.IsEmpty)
         {

@@ -6,7 +6,7 @@ using Nfc.Core.Tags;
 
 namespace Nfc.Tags;
 
-/// <summary>Persistence for chip dumps (spec §5.5–5.6): the native <b>.json</b> format and raw <b>.bin</b>.</summary>
+/// <summary>Persistence for chip dumps: the native <b>.json</b> format and raw <b>.bin</b>.</summary>
 public static class TagDumpFile
 {
     private static readonly JsonSerializerOptions Json = new()
@@ -82,12 +82,12 @@ public static class TagDumpFile
     }
 
     /// <summary>
-    /// Normalized raw <b>.bin</b> (spec §5.6.1): the concatenation of every unit.
+    /// Normalized raw <b>.bin</b>: the concatenation of every unit.
     /// </summary>
     public static byte[] ToBin(TagMemoryImage image) => image.Data.ToArray();
 
     /// <summary>
-    /// Import raw data (§5.5.10). Sizes of a MIFARE Classic dump are recognized as such; any other
+    /// Import raw data. Sizes of a MIFARE Classic dump are recognized as such; any other
     /// whole number of 4-byte pages from 16 to 1024 bytes as an NFC Forum Type 2 dump.
     /// No card or data validation is possible.
     /// </summary>

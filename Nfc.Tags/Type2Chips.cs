@@ -2,7 +2,7 @@ using Nfc.Core.Tags;
 
 namespace Nfc.Tags;
 
-/// <summary>Known NFC Forum Type 2 chips and derivation of their geometry (spec §5.10.1).</summary>
+/// <summary>Known NFC Forum Type 2 chips and derivation of their geometry.</summary>
 public static class Type2Chips
 {
     private const TagFeatures Ntag21x = TagFeatures.PermanentLock | TagFeatures.Capability | TagFeatures.Counter | TagFeatures.FastRead | TagFeatures.UidMirror | TagFeatures.ImplicitLock | TagFeatures.Password | TagFeatures.AdvancedPassword | TagFeatures.ConfigLock | TagFeatures.OriginalitySignature;
@@ -44,10 +44,10 @@ public static class Type2Chips
         Features = TagFeatures.PermanentLock | TagFeatures.Capability | TagFeatures.ImplicitLock
     };
 
-    /// <summary>Layout for a GET_VERSION response (spec §5.2.3), or null if unknown.</summary>
+    /// <summary>Layout for a GET_VERSION response, or null if unknown.</summary>
     public static Type2Layout? FromVersion(ReadOnlySpan<byte> v)
     {
-        if (!IsValidVersion(v) || v[1] != 0x04) return null;
+        if (!IsValidVersion(v) || v[1] != NxpManufacturer) return null;
         return (v[2], v[3], v[4], v[5], v[6]) switch
         {
             (0x03, 0x01 or 0x02, 0x01, _, 0x0B) => UltralightEv1_48,  // MF0UL11: 48-byte memory.
@@ -76,7 +76,7 @@ public static class Type2Chips
         return $"Type 2 ({chip}, {Convert.ToHexString(v)})";
     }
 
-    /// <summary>Layout guess from the CC magic byte alone — the fallback when GET_VERSION is unsupported (spec §5.3).</summary>
+    /// <summary>Layout guess from the CC magic byte alone — the fallback when GET_VERSION is unsupported.</summary>
     public static Type2Layout? GuessFromCc(byte ccSize) => ccSize switch
     {
         0x12 => Ntag213,
@@ -89,7 +89,7 @@ public static class Type2Chips
     /// page count matches, as needed for a headless <c>.bin</c> dump.</summary>
     public static Type2Layout? FromPageCount(int pages) => All.FirstOrDefault(l => l.TotalPages == pages);
 
-    /// <summary>Memory semantics of every page of a formatted Type 2 tag, for dumps (§5.6.8).</summary>
+    /// <summary>Memory semantics of every page of a formatted Type 2 tag, for dumps.</summary>
     public static MemoryKind[] MemoryKinds(int totalPages, Type2Layout? layout)
     {
         var user = Math.Min(layout?.UserEndPage ?? totalPages, totalPages);
@@ -104,7 +104,7 @@ public static class Type2Chips
                 _ when i == layout?.DynLockPage => MemoryKind.DynamicLock,
                 _ when layout?.CfgPage is int cfg && (i == cfg || i == cfg + 1) => MemoryKind.Config,
                 // PWD and PACK follow the two configuration pages.
-                _ when layout?.CfgPage is int cfg2 && (i == cfg2 + 2 || i == cfg2 + 3) => MemoryKind.Password,
+                _ when layout?.CfgPage is int cfg && (i == cfg + 2 || i == cfg + 3) => MemoryKind.Password,
                 _ => MemoryKind.Data
             };
         return kinds;

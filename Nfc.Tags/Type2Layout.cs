@@ -2,7 +2,7 @@ using Nfc.Core.Tags;
 
 namespace Nfc.Tags;
 
-/// <summary>Geometry and capability of an NFC Forum Type 2 tag (spec §5.7).</summary>
+/// <summary>Geometry and capability of an NFC Forum Type 2 tag.</summary>
 public sealed record Type2Layout(string Name, byte CcSize, int UserEndPage, int? DynLockPage, int? CfgPage, TagFeatures Features)
 {
     /// <summary>User data capacity in bytes: (UserEndPage − 4) × 4.</summary>

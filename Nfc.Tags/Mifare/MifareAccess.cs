@@ -65,10 +65,10 @@ public static class MifareAccess
     {
         if (accessBytes.Length is not 3 and not 4)
             throw new ArgumentException("Access bytes must be 3 or 4 bytes.", nameof(accessBytes));
-        var gpb = new byte[4];
-        accessBytes[..3].CopyTo(gpb);
-        gpb[3] = accessBytes.Length == 4 ? accessBytes[3] : (byte)0x69;
-        return new(sector, gpb, Nfc.Tags.MifareClassic.DecodeAccess(gpb));
+        var bytes = new byte[4];
+        accessBytes[..3].CopyTo(bytes);
+        bytes[3] = accessBytes.Length == 4 ? accessBytes[3] : (byte)0x69;
+        return new(sector, bytes, MifareClassic.DecodeAccess(bytes));
     }
 
     /// <summary>A sector's access straight from its trailer block: bytes 6-9.</summary>
@@ -81,9 +81,9 @@ public static class MifareAccess
     /// <summary>The 3 access bytes for four group conditions, followed by the GPB. Feeds <see cref="Decode"/>.</summary>
     public static byte[] Encode(int group0, int group1, int group2, int trailer, byte gpb = 0x69)
     {
-        var conditions = MifareClassic.EncodeAccess(group0, group1, group2, trailer);
+        var access = MifareClassic.EncodeAccess(group0, group1, group2, trailer);
         var bytes = new byte[4];
-        conditions.CopyTo(bytes, 0);
+        access.CopyTo(bytes, 0);
         bytes[3] = gpb;
         return bytes;
     }
@@ -102,7 +102,7 @@ public static class MifareAccess
     public static int? SectorCountFromBlocks(int blocks)
     {
         if (MifareClassic.TypeFromSize(blocks * 16) is not { } type) return null;
-        return Nfc.Tags.MifareClassic.SectorCount(type);
+        return MifareClassic.SectorCount(type);
     }
 }
 

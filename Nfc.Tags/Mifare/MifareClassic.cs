@@ -212,9 +212,9 @@ public static class MifareClassic
     /// </remarks>
     public static MifareClassicType? TypeFromAtr(ReadOnlySpan<byte> atr)
     {
-        ReadOnlySpan<byte> rfuPrefix = [0xA0, 0x00, 0x00, 0x03, 0x06];
-        int at = atr.IndexOf(rfuPrefix);
-        if (at < 0 || at + rfuPrefix.Length + 3 > atr.Length) return null;
+        ReadOnlySpan<byte> rid = [0xA0, 0x00, 0x00, 0x03, 0x06];
+        int at = atr.IndexOf(rid);
+        if (at < 0 || at + rid.Length + 3 > atr.Length) return null;
         return (atr[at + 6] << 8 | atr[at + 7]) switch
         {
             0x0001 => MifareClassicType.Classic1K,

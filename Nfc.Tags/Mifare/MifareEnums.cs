@@ -8,27 +8,27 @@ using System.Security.Cryptography;
 namespace Nfc.Tags;
 
 /// <summary>
-/// Defines how a keys within a Mifare Classic (Legacy) sector can be accessed.
+/// Which key a MIFARE Classic access condition allows for an action on a block.
 /// </summary>
 public enum KeyAccess
 {
     /// <summary>
-    /// Never, Never
+    /// Neither key.
     /// </summary>
     Never = 0b00,
 
     /// <summary>
-    /// KeyA, KeyA
+    /// Key A only.
     /// </summary>
     KeyA = 0b01,
 
     /// <summary>
-    /// KeyB, KeyB
+    /// Key B only.
     /// </summary>
     KeyB = 0b10,
 
     /// <summary>
-    /// KeyA, KeyB
+    /// Key A or key B.
     /// </summary>
     KeyAB = 0b11
 }

@@ -10,7 +10,7 @@ namespace Nfc.Tags;
 /// <summary>
 /// NFC Forum Type 2 tag (NTAG, MIFARE Ultralight and compatible chips), accessed page by page.
 /// </summary>
-public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, ICounterTag, IMirrorTag
+public sealed class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, ICounterTag, IMirrorTag
 {
     public TagInfo Info
     {
@@ -18,7 +18,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
         private set;
     }
 
-    private static readonly byte[] Pack = [0x4E, 0x46];
+    private static readonly byte[] DefaultPack = [0x4E, 0x46];
     private static readonly byte[] GetVersion = [0x60];
     private static readonly byte[] ReadSig = [0x3C, 0x00];
     private static readonly byte[] ReadCnt = [0x39, 0x02];
@@ -92,13 +92,13 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
 
         // Some tags leave the CC slightly larger than the chip supports; cap at
         // page 255 which is the maximum addressable via the current read cmd.
-        int captured = Math.Min(cc[2] * 8, MaxAddressableBytes);
+        int capacity = Math.Min(cc[2] * 8, MaxAddressableBytes);
 
         var layout = Type2Chips.GuessFromCc(cc[2]);
         var tag = new Type2Tag(channel, io, new TagInfo(
             uid,
             layout?.Name ?? "Type 2",
-            captured,
+            capacity,
             staticLocked || (cc[3] & 0x0F) != 0,
             false,
             null,
@@ -159,11 +159,11 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
             if (_layout.CfgPage is int cfgPage)
             {
                 var cfg = _io.Read(cfgPage, 8);
-                var acc = cfg[3];
+                var auth0 = cfg[3];
                 byte cfg1 = cfg[4];
                 _accessByte = cfg1;
-                bool password = Info.Chip is not null || acc >= FirstUserPage;
-                passwordProtected = acc < _layout.UserEndPage && password;
+                bool password = Info.Chip is not null || auth0 >= FirstUserPage;
+                passwordProtected = auth0 < _layout.UserEndPage && password;
                 readProtected = passwordProtected && (cfg1 & ReadProtBit) != 0;
                 _counterPwdProtected = password && (cfg1 & 0x18) == 0x18;
                 _mirrorCfg0 = password && _layout.Features.HasFlag(TagFeatures.UidMirror) ? cfg[0] : null;
@@ -361,18 +361,18 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
         }
         // If the pages after the guessed CFG page repeat pages 0-2, the memory
         // wraps there and the guess is wrong.
-        byte[] @fixed;
-        byte[] moved;
+        byte[] firstPages;
+        byte[] cfgPages;
         try
         {
-            @fixed = _channel.Raw!.Transceive([0x30, 0x00]);
-            moved = _channel.Raw.Transceive([0x30, (byte)guess.CfgPage!.Value]);
+            firstPages = _channel.Raw!.Transceive([0x30, 0x00]);
+            cfgPages = _channel.Raw.Transceive([0x30, (byte)guess.CfgPage!.Value]);
         }
         catch (TagCommunicationException)
         {
             return null;
         }
-        if (@fixed.Length < 16 || moved.Length < 16 || moved.AsSpan(4, 12).SequenceEqual(@fixed.AsSpan(0, 12)))
+        if (firstPages.Length < 16 || cfgPages.Length < 16 || cfgPages.AsSpan(4, 12).SequenceEqual(firstPages.AsSpan(0, 12)))
         {
             return null;
         }
@@ -779,7 +779,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
         {
             _ = RequireFeature(TagFeatures.ConfigLock, "err_cfglock_unsupported");
         }
-        if (protection.AuthLimit is < 0 or > AuthLimitMask)
+        if (protection.AuthLimit is < 0 or > TagProtection.MaxAuthLimit)
         {
             throw new ArgumentOutOfRangeException(nameof(protection), "AUTHLIM must be 0–7.");
         }
@@ -795,7 +795,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
         }
         else if (protection.EnableCounter)
         {
-            ConfigureCounter(protection.ProtectCounterWithPassword ? protection.Password ?? throw new ArgumentException("Password missing.", nameof(protection)) : null, protection.Pack ?? Pack);
+            ConfigureCounter(protection.ProtectCounterWithPassword ? protection.Password ?? throw new ArgumentException("Password missing.", nameof(protection)) : null, protection.Pack ?? DefaultPack);
         }
         if (protection.IsPermanent)
         {
@@ -817,7 +817,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
         int cfg = RequireFeature(TagFeatures.ConfigLock, "err_cfglock_unsupported").CfgPage!.Value;
         if (Info.IsPasswordProtected && !_authenticated && p.Password is { } password)
         {
-            VerifyPasswordAuth(password, p.Pack ?? Pack);
+            VerifyPasswordAuth(password, p.Pack ?? DefaultPack);
         }
         EnsureWritable();
         var cfg1 = _io.Read(cfg + 1, 4);
@@ -865,7 +865,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
         bool protectRead = p.ProtectRead;
         bool counter = p.EnableCounter;
         bool guardCounter = p.ProtectCounterWithPassword;
-        var pack = p.Pack ?? Pack;
+        var pack = p.Pack ?? DefaultPack;
         var layout = RequireFeature(TagFeatures.Password, "err_pw_unsupported");
         int cfg = layout.CfgPage!.Value;
         int authPage = p.FirstProtectedPage ?? FirstUserPage;
@@ -1050,14 +1050,14 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
         EnsureWritable();
         // Only the mirror bits and mirror page of CFG0 change, plus the counter
         // enable bit of CFG1 when the mirror includes the counter.
-        var cfg1 = _io.Read(cfg, 8);
-        if ((cfg1[4] & CfgLockBit) != 0)
+        var cfgPages = _io.Read(cfg, 8);
+        if ((cfgPages[4] & CfgLockBit) != 0)
         {
             throw new TagProtectedException();
         }
-        byte newCfg0 = (byte)(cfg1[0] & ~(MirrorConfMask | MirrorByteMask));
+        byte newCfg0 = (byte)(cfgPages[0] & ~(MirrorConfMask | MirrorByteMask));
         byte page = 0;
-        byte newCfg1 = cfg1[4];
+        byte newCfg1 = cfgPages[4];
         if (enable)
         {
             int absolute = FirstUserPage * 4 + mirror!.Offset;
@@ -1072,10 +1072,10 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
                 newCfg1 |= CounterEnableBit;
             }
         }
-        _io.Write(cfg, [newCfg0, cfg1[1], page, cfg1[3]]);
-        if (newCfg1 != cfg1[4])
+        _io.Write(cfg, [newCfg0, cfgPages[1], page, cfgPages[3]]);
+        if (newCfg1 != cfgPages[4])
         {
-            _io.Write(cfg + 1, [newCfg1, cfg1[5], cfg1[6], cfg1[7]]);
+            _io.Write(cfg + 1, [newCfg1, cfgPages[5], cfgPages[6], cfgPages[7]]);
         }
         var readback = _io.Read(cfg, 8);
         if (readback[0] != newCfg0 || readback[2] != page || readback[4] != newCfg1)
@@ -1093,7 +1093,7 @@ public sealed partial class Type2Tag : INfcTag, IIdentifiableTag, IMemoryTag, IC
 
     private void VerifyPasswordAuth(byte[] password, byte[]? expectedPack = null)
     {
-        byte[] expected = expectedPack ?? Pack;
+        byte[] expected = expectedPack ?? DefaultPack;
         try
         {
             byte[] reply = _channel.Raw!.Transceive([0x1B, .. password]);
